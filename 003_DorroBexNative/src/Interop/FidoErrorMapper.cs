@@ -1,0 +1,81 @@
+namespace DorroBex.Native.Interop;
+
+public static class FidoErrorMapper
+{
+    /// <summary>
+    /// Several raw codes share one category; for example 1 to 4 all mean the device is
+    /// disconnected. Codes not listed here map to Unknown.
+    /// </summary>
+    public static FidoNativeError ToNativeError(int code) => code switch
+    {
+        0 => FidoNativeError.Ok,
+        1 => FidoNativeError.DeviceDisconnected,
+        2 => FidoNativeError.DeviceDisconnected,
+        3 => FidoNativeError.DeviceDisconnected,
+        4 => FidoNativeError.DeviceDisconnected,
+        49 => FidoNativeError.PinInvalid,
+        50 => FidoNativeError.PinBlocked,
+        53 => FidoNativeError.PinNotSet,
+        54 => FidoNativeError.PinRequired,
+        52 => FidoNativeError.PinAuthBlocked,
+        51 => FidoNativeError.PinAuthBlocked,
+        55 => FidoNativeError.PinPolicyViolation,
+        56 => FidoNativeError.PinTokenExpired,
+        48 => FidoNativeError.NotAllowed,
+        39 => FidoNativeError.NotAllowed,
+        58 => FidoNativeError.ActionTimeout,
+        47 => FidoNativeError.ActionTimeout,
+        45 => FidoNativeError.Cancelled,
+        43 => FidoNativeError.Unsupported,
+        38 => FidoNativeError.Unsupported,
+        46 => FidoNativeError.NoCredentials,
+        -2 => FidoNativeError.NotFound,
+        34 => FidoNativeError.InvalidCredential,
+        40 => FidoNativeError.KeyStoreFull,
+        25 => FidoNativeError.CredentialExcluded,
+        60 => FidoNativeError.UvBlocked,
+        63 => FidoNativeError.UvInvalid,
+        9 => FidoNativeError.InternalError,
+        _ => FidoNativeError.Unknown
+    };
+
+    /// <summary>
+    /// Ok yields an empty string, so callers can show nothing on success. The ActionTimeout text is
+    /// also what normalized codes (1 to 4, and -2 on reset) reach.
+    /// </summary>
+    public static string ToUserMessage(FidoNativeError error) => error switch
+    {
+        FidoNativeError.Ok => string.Empty,
+        FidoNativeError.DeviceDisconnected => "無法與裝置通訊，請確認金鑰已確實插入，然後重試。",
+        FidoNativeError.PinInvalid => "PIN 輸入不正確",
+        FidoNativeError.PinBlocked => "PIN 已鎖定（嘗試次數過多），裝置需要重置才能繼續使用。",
+        FidoNativeError.PinNotSet => "此裝置尚未設定 PIN，請先至「PIN 管理」頁設定。",
+        FidoNativeError.PinRequired => "此操作需要 PIN，請先輸入 PIN。",
+        FidoNativeError.PinAuthBlocked => "PIN 驗證暫時封鎖，請重新插拔裝置後再試。",
+        FidoNativeError.PinPolicyViolation => "新 PIN 不符合裝置的複雜度要求（長度或字元限制）。",
+        FidoNativeError.PinTokenExpired => "PIN 工作階段已過期，請重新輸入 PIN。",
+        FidoNativeError.NotAllowed => "操作被裝置拒絕。若要重置，請在插入後 5 秒內立即執行，並按下實體按鈕。",
+        FidoNativeError.ActionTimeout => "觸碰確認已逾時。\n請於 10 秒內重試並觸碰金鑰。",
+        FidoNativeError.Cancelled => "操作已取消。",
+        FidoNativeError.Unsupported => "此裝置不支援此功能。",
+        FidoNativeError.NoCredentials => "此 Relying Party 下沒有任何憑證。",
+        FidoNativeError.NotFound => "找不到指定項目，可能已被刪除或不存在。",
+        FidoNativeError.InvalidCredential => "憑證無效或已損毀。",
+        FidoNativeError.KeyStoreFull => "裝置儲存空間已滿，請先刪除部分憑證。",
+        FidoNativeError.CredentialExcluded => "此憑證已存在於裝置，無法重複建立。",
+        FidoNativeError.UvBlocked => "使用者驗證（生物辨識）已鎖定，請聯絡裝置製造商。",
+        FidoNativeError.UvInvalid => "使用者驗證（生物辨識）失敗。",
+        FidoNativeError.InternalError => "裝置回傳內部錯誤，請重新插拔後再試。",
+        _ => "發生未知錯誤，請查看下方技術詳情。",
+    };
+
+    /// <summary>
+    /// Single entry point: a raw status code goes in, and the category plus the user message come
+    /// out.
+    /// </summary>
+    public static (FidoNativeError Error, string UserMessage) Map(int code)
+    {
+        var error = ToNativeError(code);
+        return (error, ToUserMessage(error));
+    }
+}
