@@ -25,7 +25,7 @@ public interface IFidoDeviceSession : IDisposable
     int GetRetryCount(out int retries);
 
     int GetCredmanMetadata(SecurePin pin, out long existing, out long remaining);
-    (int Rc, List<(string Id, string Hex)> Rows) EnumerateRps(SecurePin pin);
+    (int Rc, List<(string RpId, string? RpName)> Rows) EnumerateRps(SecurePin pin);
     (int Rc, List<RkData> Rows) EnumerateRks(string rpId, SecurePin pin);
     int DeleteCredential(byte[] credentialId, SecurePin pin);
     int RenameCredential(byte[] credentialId, byte[] userId, string userName, string newDisplayName, SecurePin pin);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using DorroBex.Native.Abstractions;
 
 namespace DorroBex.Native;
 
@@ -50,7 +49,7 @@ public static class FidoDeviceEnumerator
                 int vendorId = FidoNative.fido_dev_info_vendor(info);
                 int productId = FidoNative.fido_dev_info_product(info);
 
-                entries.Add(new DeviceEntry(path, product, manufacturer, vendorId, productId));
+                entries.Add(new DeviceEntry(path, product, manufacturer, (short)vendorId, (short)productId));
             }
 
             return entries;

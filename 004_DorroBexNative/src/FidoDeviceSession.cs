@@ -271,7 +271,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     /// <summary>
     /// 列舉 passkey RP server，回傳 (rp_id, rp_name) tuple 清單。
     /// </summary>
-    public unsafe (int rc, List<(string RpId, string? RpName)> rps) EnumerateRps(SecurePin pin)
+    public unsafe (int Rc, List<(string RpId, string? RpName)> Rows) EnumerateRps(SecurePin pin)
     {
         ThrowIfDisposed();
         try
@@ -316,7 +316,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     /// <summary>
     /// 列舉指定 RP server 下的 passkey 列表（可顯示於 UI）。
     /// </summary>
-    public unsafe (int rc, List<RkData> credentials) EnumerateRks(string rpId, SecurePin pin)
+    public unsafe (int Rc, List<RkData> Rows) EnumerateRks(string rpId, SecurePin pin)
     {
         ThrowIfDisposed();
         try
