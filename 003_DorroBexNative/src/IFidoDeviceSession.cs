@@ -21,7 +21,7 @@ public interface IFidoDeviceSession : IDisposable
 
     CborInfo GetCborInfo();
 
-    int SetPin(SecurePin newPin, SecurePin oldPin);
+    int SetPin(SecurePin newPin, SecurePin? oldPin);
     int GetRetryCount(out int retries);
 
     int GetCredmanMetadata(SecurePin pin, out long existing, out long remaining);

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using DorroBex.Native;
+using DorroBex.Native.Interop;
 
 namespace DorroBex.Core.Cydenix;
 
@@ -91,13 +92,13 @@ public sealed class CydenixResetter
         // rewrite needed.
         if (trustedKeys.Count == 0)
             throw new CydenixResetException(CydenixResetError.NoTrustedKeys,
-                "這個版本沒有設定任何信任的公鑰。", providerRewriteNeeded: false, nativeCode: 0);
+                "這個版本沒有設定任何信任的公鑰。", cardModified: false, nativeCode: 0);
 
         // The reset key's public key must equal one trusted key, so the marker it writes can pass
         // a later check against the same list.
         if (resetKey is null || !trustedKeys.Any(k => k.AsSpan().SequenceEqual(CydenixCard.PublicKeyUncompressed(resetKey))))
             throw new CydenixResetException(CydenixResetError.ResetKeyUnavailable,
-                "這個版本沒有可用的重置私鑰。", providerRewriteNeeded: false, nativeCode: 0);
+                "這個版本沒有可用的重置私鑰。", cardModified: false, nativeCode: 0);
 
         CydenixCardStatus evidence;
         try
@@ -109,14 +110,14 @@ public sealed class CydenixResetter
             // Inspection failures are rewrapped with providerRewriteNeeded false because nothing
             // has been sent yet.
             throw new CydenixResetException(e.Error, e.Message,
-                providerRewriteNeeded: false, nativeCode: e.NativeCode, inner: e);
+                cardModified: false, nativeCode: e.NativeCode, inner: e);
         }
         // A null MarkerValid counts as unverified, just as false does.
         if (evidence.MarkerValid != true)
             throw new CydenixResetException(
-                evidence.IsBlank ? CydenixResetError.NotThisKeysMarker : CydenixResetError.NotCydenixKey,
+                evidence.IsBlank ? CydenixResetError.NoMarker : CydenixResetError.NotVerified,
                 "無法確認這把金鑰是 CYDENIX key，沒有做任何變更。",
-                providerRewriteNeeded: false, nativeCode: 0);
+                cardModified: false, nativeCode: 0);
 
         Before = evidence;
         // If inspection already required a touch, the extra wait is skipped.
@@ -125,7 +126,7 @@ public sealed class CydenixResetter
             _onProgress?.Invoke("Reset.Progress.TouchFirst");
             var presence = _session.WaitForTouch(ResetTouchTimeoutMs, ct);
             presence = FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(presence);
-            if (presence != FidoResultCode.FIDO_OK)
+            if (presence != FidoConstants.FIDO_OK)
                 throw ResetError(presence, ct);
         }
 
@@ -135,11 +136,11 @@ public sealed class CydenixResetter
         if (elapsed >= ResetWindowMs)
             throw new CydenixResetException(CydenixResetError.ResetWindowExpired,
                 $"已超過插入後 10 秒（{elapsed} ms），沒有送出還原指令。",
-                providerRewriteNeeded: false, nativeCode: 0);
+                cardModified: false, nativeCode: 0);
 
         _onProgress?.Invoke("Reset.Progress.TouchSecond");
         var rc = _session.Reset(ResetTouchTimeoutMs, ct);
-        if (rc != FidoResultCode.FIDO_OK)
+        if (rc != FidoConstants.FIDO_OK)
             throw ResetError(rc, ct);
 
         // Set before provisioning so a failed rewrite leaves the retry open.
@@ -172,14 +173,14 @@ public sealed class CydenixResetter
             // A native code from CydenixResetException takes precedence over one from
             // FidoException. If neither is present, it is 0.
             var nativeCode = (e as CydenixResetException)?.NativeCode ?? (e as FidoException)?.NativeCode ?? 0;
-            throw new CydenixResetException(blank ? CydenixResetError.BlankAfterReset : CydenixResetError.PartialReprovision,
+            throw new CydenixResetException(blank ? CydenixResetError.RewriteFailedRetryable : CydenixResetError.RewriteFailed,
                 "已還原原廠設定，但重新寫入 CYDENIX key 資料失敗：" + e.Message,
-                providerRewriteNeeded: true, nativeCode: nativeCode,
+                cardModified: true, nativeCode: nativeCode,
                 inner: e);
         }
     }
 
-    private static CydenixResetException ResetError(int rc, CancellationToken ct)
+    internal static CydenixResetException ResetError(int rc, CancellationToken ct)
     {
         rc = FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(rc);
         // Caller cancellation overrides any code. Unlisted codes become ResetFailed.
@@ -192,6 +193,6 @@ public sealed class CydenixResetter
         };
 
         return new CydenixResetException(error, $"還原原廠設定失敗（rc=0x{rc:X2}），沒有做任何變更。",
-            providerRewriteNeeded: false, nativeCode: rc);
+            cardModified: false, nativeCode: rc);
     }
 }

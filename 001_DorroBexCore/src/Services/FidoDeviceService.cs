@@ -95,8 +95,8 @@ public sealed class FidoDeviceService : IFidoDeviceService
     private static readonly DorroBex.Core.Models.DeviceCapabilities ManifestPlaceholderCapabilities =
         new(SupportsCredman: false, SupportsPin: true, HasPin: false,
             MaxPinLength: 63, MinPinLength: 4,
-            MaxCredentialCount: null, RemainingResidentCredentials: null,
-            CtapVersion: "CTAP2", SupportsUv: false);
+            ExistingCredentials: null, RemainingCredentials: null,
+            CtapVersion: "CTAP2", SupportsBiometrics: false);
 
     /// <summary>
     /// Opens every allowed device. A device that fails to open or query is logged and skipped, so
@@ -271,9 +271,9 @@ public sealed class FidoDeviceService : IFidoDeviceService
             HasPin: hasPin,
             MaxPinLength: maxPinLen,
             MinPinLength: minPinLen,
-            MaxCredentialCount: maxCredCount,
-            RemainingResidentCredentials: remaining,
+            ExistingCredentials: maxCredCount,
+            RemainingCredentials: remaining,
             CtapVersion: ctap,
-            SupportsUv: supportsUvResolved);
+            SupportsBiometrics: supportsUvResolved);
     }
 }

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using DorroBex.Core.Results;
 using DorroBex.Native;
+using DorroBex.Native.Interop;
 using DorroBex.Native.Security;
 
 namespace DorroBex.Core.Services;
@@ -54,7 +55,7 @@ public sealed class FidoPinService : IFidoPinService
             session = _sessionFactory.Open(path, -1);
 
             int rc = session.SetPin(newPin, oldPin);
-            if (rc == NativeDeclarations.FIDO_OK)
+            if (rc == FidoConstants.FIDO_OK)
             {
                 _logger.LogInformation("PIN 操作成功（{Op}）裝置 {Path}", op, path);
                 return FidoResult.Ok();
@@ -90,7 +91,7 @@ public sealed class FidoPinService : IFidoPinService
             using var session = _sessionFactory.Open(path, -1);
             // retryCount is only used when rc is FIDO_OK.
             int rc = session.GetRetryCount(out int retryCount);
-            if (rc == NativeDeclarations.FIDO_OK)
+            if (rc == FidoConstants.FIDO_OK)
                 return FidoResult<int>.Ok(retryCount);
 
             _logger.LogWarning("fido_dev_get_retry_count 回傳 {Code} 裝置 {Path}", rc, path);

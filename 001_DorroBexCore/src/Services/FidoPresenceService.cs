@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using DorroBex.Core.Results;
 using DorroBex.Core.Cydenix;
 using DorroBex.Native;
+using DorroBex.Native.Interop;
 
 namespace DorroBex.Core.Services;
 
@@ -129,7 +130,7 @@ public sealed class FidoPresenceService : IFidoPresenceService
                 // needed no touch.
                 int rc = session.WaitForTouch(timeoutMs, ct);
 
-                if (rc == NativeDeclarations.FIDO_OK)
+                if (rc == FidoConstants.FIDO_OK)
                 {
                     _logger.LogInformation("觸碰驗證成功：{Path}", path);
                     return new UnlockOutcome(FidoResult.Ok(), false);

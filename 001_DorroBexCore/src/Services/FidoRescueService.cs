@@ -56,7 +56,7 @@ public sealed class FidoRescueService : IFidoRescueService
             _logger.LogInformation("救援：{State} reset={Reset} {Path}", started.State, started.CardWasReset, card.Path);
             // Only AlreadyUnlocked marks the key Verified here. Every other state leaves it
             // NotCydenixKey until CompleteAsync succeeds.
-            if (started.State == CydenixRescueState.AlreadyUnlocked)
+            if (started.State == CydenixRescueState.AlreadyCydenixKey)
             {
                 CydenixKeyRegistry.Set(card.Path, CydenixKeyStatus.Verified);
             }

@@ -71,7 +71,7 @@ public sealed class FidoResetService : IFidoResetService
             _logger.LogInformation("CYDENIX key 檢查：A={A} M={M} valid={Valid}",
                 status.CountA, status.CountM, status.MarkerValid);
             // Only an explicit true counts as Valid. Both false and null report Invalid.
-            return status.MarkerValid == true ? CydenixKeyCheck.Valid : CydenixKeyCheck.Invalid;
+            return status.MarkerValid == true ? CydenixKeyCheck.Verified : CydenixKeyCheck.NotCydenixKey;
         }
         catch (CydenixTouchRequiredException)
         {
@@ -110,7 +110,7 @@ public sealed class FidoResetService : IFidoResetService
                 // finished.
                 CydenixKeyRegistry.Set(path, CydenixKeyStatus.Verified);
                 _logger.LogInformation("還原原廠設定並重新寫入 CYDENIX key 標記成功：{Path}", path);
-                return new ResetOutcome(FidoResult.Ok(), default, CardReset: true, CardModified: true);
+                return new ResetOutcome(FidoResult.Ok(), default, markerRewritten: true, cardModified: true);
             }
             catch (CydenixResetException ex) when (resetter.CanRetry)
             {
@@ -135,7 +135,7 @@ public sealed class FidoResetService : IFidoResetService
         {
             return new ResetOutcome(
                 FidoResult.Fail(0x2D, null),
-                CydenixResetError.Cancelled, CardReset: false, CardModified: false);
+                CydenixResetError.Cancelled, markerRewritten: false, cardModified: false);
         }
         catch (FidoException ex)
         {
@@ -177,7 +177,7 @@ public sealed class FidoResetService : IFidoResetService
         };
         var native = FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(raw);
         return new ResetOutcome(FidoResult.Fail(native, CydenixErrorDetail.Format(e.Error.ToString(), e.NativeCode)),
-            e.Error, CardReset: false, CardModified: e.CardModified, pending);
+            e.Error, markerRewritten: false, cardModified: e.CardModified, pending);
     }
 
     private FidoResult DoResetDoubleTouch(string path, IProgress<string>? progress, CancellationToken ct)
@@ -363,7 +363,7 @@ public sealed class FidoResetService : IFidoResetService
                         // DisposeCore, not Dispose, because the semaphore is already held and is
                         // not re-entrant.
                         DisposeCore();
-                        return new ResetOutcome(FidoResult.Ok(), default, CardReset: true, CardModified: true);
+                        return new ResetOutcome(FidoResult.Ok(), default, markerRewritten: true, cardModified: true);
                     }
                     catch (CydenixResetException ex)
                     {
