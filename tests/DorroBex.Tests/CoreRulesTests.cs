@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using DorroBex.Core.Cydenix;
 using DorroBex.Stubs;
 
@@ -39,6 +40,21 @@ public class CoreRulesTests
         using var cts = new CancellationTokenSource(200);
         Assert.Equal(CydenixResetError.Cancelled,
             Assert.Throws<CydenixResetException>(() => card.Inspect([], verifyIdentity: true, cts.Token)).Error);
+    }
+
+    [Fact]
+    public void Card_reads_a_foreign_marker_as_not_valid_and_nothing_without_trusted_keys()
+    {
+        var (devices, key) = Keys.One();
+        using var session = devices.Open(key.Path);
+        foreach (var (rp, userId) in new[] { ("cydenix-a", new byte[] { 1 }), ("cydenix-m", new byte[64]) })
+            Assert.Equal(0, session.MakeCredential(new(rp, "x", userId, "x", new byte[32], true, false, 1, 1000), out _));
+        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var card = new CydenixCard(session);
+
+        var status = card.Inspect([CydenixCard.PublicKeyUncompressed(stranger)], verifyIdentity: false, default);
+        Assert.Equal((1, 1, (bool?)false), (status.CountA, status.CountM, status.MarkerValid));
+        Assert.Null(card.Inspect([], verifyIdentity: false, default).MarkerValid);
     }
 
     [Fact]
