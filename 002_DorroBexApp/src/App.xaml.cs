@@ -140,6 +140,7 @@ namespace DorroBex.App
             services.AddSingleton<PinManagementViewModel>();
             services.AddSingleton<ResetDeviceViewModel>();
             services.AddSingleton<RescueViewModel>();
+            services.AddSingleton<UpdateViewModel>();
             services.AddSingleton<MainViewModel>();
 
             // Views

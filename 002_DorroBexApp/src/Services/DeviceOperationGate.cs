@@ -42,7 +42,7 @@ public sealed class DeviceOperationGate
     /// non-critical lease is cleared and its cancel action invoked before the new lease is
     /// created. Without <paramref name="cancel"/> the new lease is critical from the start.
     /// </summary>
-    public Lease? TryBegin(Action? cancel, bool critical = false)
+    public Lease? TryBegin(Action? cancel = null, bool critical = false)
     {
         Lease? conflict = _current;
         if (conflict is not null)

@@ -421,7 +421,7 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            // Cancellation and mismatch are silent. Otherwise a key that is no longer present
+            // Cancellation is silent. Otherwise a key that is no longer present
             // counts as unplugged, which also shows no error dialog and just restores the prompt.
             var intentionalInterrupt = IsTouchInterruptedQuietly(result, targetPath);
             if (!intentionalInterrupt)
@@ -476,17 +476,15 @@ public partial class MainViewModel : ObservableObject
     private bool IsTouchInterruptedQuietly(Core.Results.FidoResult result, string targetPath)
     {
         var fidoInterrupted =
-            result.Error == Native.Interop.FidoNativeError.UserCancel ||
-            result.Error == Native.Interop.FidoNativeError.OperationMismatch;
+            result.Error == Native.Interop.FidoNativeError.Cancelled;
         if (fidoInterrupted)
         {
             return true;
         }
 
         var hidInterrupted =
-            result.Error == Native.Interop.FidoNativeError.HidError ||
-            result.Error == Native.Interop.FidoNativeError.LegacyUnavailable ||
-            result.Error == Native.Interop.FidoNativeError.DeviceNotSupported;
+            result.Error == Native.Interop.FidoNativeError.DeviceDisconnected ||
+            result.Error == Native.Interop.FidoNativeError.Unsupported;
 
         // HID-level errors are silent only when the key has left the device list; with the key
         // still listed they fall through to the timeout dialog.

@@ -388,17 +388,13 @@ public partial class PinManagementViewModel : ObservableObject
 
     private static string PinFailureUserMessage(FidoResult result)
     {
-        // InvalidArgument shares the invalid-PIN message. Unlisted errors fall back to the generic
-        // text.
+        // Unlisted errors fall back to the generic text.
         return result.Error switch
         {
-            FidoNativeError.InvalidArgument or
-            FidoNativeError.InvalidPin or
-            FidoNativeError.PinIncorrect => LocalizationService.Get("Pin.Error.Invalid"),
+            FidoNativeError.PinInvalid => LocalizationService.Get("Pin.Error.Invalid"),
             FidoNativeError.PinBlocked => LocalizationService.Get("Pin.Error.Blocked"),
             FidoNativeError.PinPolicyViolation => LocalizationService.Get("Pin.Error.PolicyViolation"),
-            FidoNativeError.Timeout or
-            FidoNativeError.UserActionTimeout => LocalizationService.Get("Pin.Error.Timeout"),
+            FidoNativeError.ActionTimeout => LocalizationService.Get("Pin.Error.Timeout"),
             _ => LocalizationService.Get("Pin.Error.Generic")
         };
     }

@@ -179,16 +179,16 @@ public sealed partial class RescueViewModel : ObservableObject
 
             if (outcome.Error is { } error)
             {
-                if (error == CydenixRescueError.ParseFailed && !outcome.CardModified)
+                if (error == CydenixRescueError.ReadFailed && !outcome.CardModified)
                 {
-                    // 干净的卡解析失败 = 扫描里那张卡是一个没见过的 Fido 产品：这种设备本来就不可救，
+                    // 干净的卡读取失败 = 扫描里那张卡是一个没见过的 Fido 产品：这种设备本来就不可救，
                     // 且这里改不到设备。绝不能给「忽略 / 强制救援」的选项，直接回到起点静默结束引导。
                     Step = RescueStep.Intro;
                     return;
                 }
 
-                // The resource key comes from the enum name, e.g. CardMismatch gives
-                // "Rescue.Error.CardMismatch", so every error value needs a matching string.
+                // The resource key comes from the enum name, e.g. NotAwaitingCode gives
+                // "Rescue.Error.NotAwaitingCode", so every error value needs a matching string.
                 Fail(
                     LocalizationService.Get($"Rescue.Error.{error}"),
                     string.IsNullOrEmpty(outcome.Detail) ? null : outcome.Detail);
@@ -198,7 +198,7 @@ public sealed partial class RescueViewModel : ObservableObject
             // _path is set only after a read without error. SubmitCodeAsync does nothing while it
             // is null.
             _path = card.Path;
-            if (outcome.State == CydenixRescueState.Fine)
+            if (outcome.State == CydenixRescueState.AlreadyCydenixKey)
             {
                 Step = RescueStep.AlreadyCydenixKey;
                 DeviceChanged?.Invoke(card.Path);
@@ -344,16 +344,15 @@ public sealed partial class RescueViewModel : ObservableObject
             switch (outcome.Error)
             {
                 case CydenixRescueError.InvalidCode
-                    or CydenixRescueError.CodeMismatch
-                    or CydenixRescueError.ComputeFailed:
+                    or CydenixRescueError.WrongCode
+                    or CydenixRescueError.CodeIsRequest:
                     CodeError = LocalizationService.Get($"Rescue.Error.{outcome.Error}");
                     break;
 
-                // The when clause covers all three errors. If the card was modified, they fall
+                // The when clause covers both errors. If the card was modified, they fall
                 // through to the failure page.
-                case CydenixRescueError.CardNotFound
-                    or CydenixRescueError.ParseFailed
-                    or CydenixRescueError.CardMismatch
+                case CydenixRescueError.ReadFailed
+                    or CydenixRescueError.NotAwaitingCode
                     when !outcome.CardModified:
                     // 卡未被改动：提示重插后再提交一次。
                     CodeError = LocalizationService.Get("Rescue.Error.CardNotFound");

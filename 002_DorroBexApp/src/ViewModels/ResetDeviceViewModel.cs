@@ -66,13 +66,13 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
     /// While KeyCheck is null the page is neither blocked nor startable. That is the "checking"
     /// state.
     /// </summary>
-    public bool ShowKeyBlocked => KeyCheck is CydenixKeyCheck.NotCydenix or CydenixKeyCheck.CydenixDeviceMissing;
+    public bool ShowKeyBlocked => KeyCheck is CydenixKeyCheck.NotCydenixKey or CydenixKeyCheck.ResetUnavailable;
 
     /// <summary>
     /// Unknown still allows a reset. A check that threw, for example because the device vanished,
     /// yields Unknown.
     /// </summary>
-    public bool CanStartReset => KeyCheck is CydenixKeyCheck.CydenixKeyFilled or CydenixKeyCheck.CydenixKeyMissing or CydenixKeyCheck.Unknown;
+    public bool CanStartReset => KeyCheck is CydenixKeyCheck.Verified or CydenixKeyCheck.NotRequired or CydenixKeyCheck.Unknown;
 
     /// <summary>Shows the technical-detail line only when there is one to show.</summary>
     public bool HasResultDetail => !string.IsNullOrEmpty(ResultDetail);
@@ -191,8 +191,8 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
         KeyCheck = result;
         KeyCheckMessage = result switch
         {
-            CydenixKeyCheck.NotCydenix => LocalizationService.Get("Cydenix.Check.NotCydenixKey"),
-            CydenixKeyCheck.CydenixDeviceMissing => LocalizationService.Get("Cydenix.Check.ResetUnavailable"),
+            CydenixKeyCheck.NotCydenixKey => LocalizationService.Get("Cydenix.Check.NotCydenixKey"),
+            CydenixKeyCheck.ResetUnavailable => LocalizationService.Get("Cydenix.Check.ResetUnavailable"),
             _ => string.Empty
         };
     }
@@ -351,8 +351,8 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
                     // Declining records a modified card with no marker. The Cydenix-error branch
                     // below then raises CydenixMarkerLost.
                     pending.Dispose();
-                    outcome = new ResetOutcome(outcome.Result, CydenixResetError.WriteRetryNotConfirmed,
-                        MarkerRewritten: false, CardModified: true, PendingRetry: null);
+                    outcome = new ResetOutcome(outcome.Result, CydenixResetError.RewriteFailed,
+                        markerRewritten: false, cardModified: true, pendingRetry: null);
                     break;
                 }
 
@@ -367,7 +367,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
 
             // Mapped before the success path: a completed wipe that failed only on the marker still
             // reports success from the CTAP result; the Cydenix error takes priority (ADR-0019 D-4).
-            if (outcome.CydenixError is { } cydenixError and not (CydenixResetError.PrepareWriteFailed or CydenixResetError.WriteFailed))
+            if (outcome.CydenixError is { } cydenixError)
             {
                 ShowCydenixFailure(cydenixError, result.TechnicalDetail);
 
@@ -458,7 +458,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
     /// <summary>Terminal guided-flow failure carrying the CTAP technical detail — Done step.</summary>
     private void ShowCydenixFailure(CydenixResetError error, string? detail)
     {
-        // The key is built from the enum name, for example "Cydenix.Error.WriteRetryNotConfirmed",
+        // The key is built from the enum name, for example "Cydenix.Error.RewriteFailed",
         // so every CydenixResetError value needs a matching entry.
         var message = LocalizationService.Get($"Cydenix.Error.{error}");
 

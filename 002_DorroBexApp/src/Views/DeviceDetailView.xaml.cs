@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace DorroBex.App.Views;
+
+public partial class DeviceDetailView : UserControl
+{
+    public DeviceDetailView() => InitializeComponent();
+}
