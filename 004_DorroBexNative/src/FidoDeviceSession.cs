@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using DorroBex.Native.Interop;
 using DorroBex.Native.Security;
 
 namespace DorroBex.Native;
@@ -54,7 +55,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
 
         // A gateTimeoutMs of -1 waits forever; 0 tries once without blocking.
         if (!Gate.Wait(gateTimeoutMs))
-            throw new FidoException(9, $"裝置忙碌中，無法開啟 {path}");
+            throw new FidoException(FidoConstants.FIDO_ERR_INTERNAL, $"裝置忙碌中，無法開啟 {path}");
         _gateHeld = true;
 
         try
@@ -242,7 +243,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         try
         {
             var meta = FidoNative.fido_credman_metadata_new();
-            // An allocation failure returns -1, which NoteOp lets through without a cooldown.
+            // An allocation failure returns -1, FIDO_ERR_TX's value, so NoteOp arms the cooldown.
             if (meta == nint.Zero) return NoteOp(-1);
             try
             {
@@ -607,7 +608,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         result = null;
 
         var cred = FidoNative.fido_cred_new();
-        if (cred == nint.Zero) return 9;
+        if (cred == nint.Zero) return FidoConstants.FIDO_ERR_INTERNAL;
 
         try
         {
@@ -675,7 +676,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         results = Array.Empty<AssertionResult>();
 
         var assert = FidoNative.fido_assert_new();
-        if (assert == nint.Zero) return 9;
+        if (assert == nint.Zero) return FidoConstants.FIDO_ERR_INTERNAL;
 
         try
         {
@@ -804,8 +805,8 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
 
     private int NoteOp(int rc)
     {
-        // Only codes 1–4, 9 and 49–56 arm the cooldown here. Every other code, including 0 and -1,
-        // passes through untouched.
+        // Only libfido2's transport and receive errors (-1 to -4), FIDO_ERR_INTERNAL and 49–56 arm
+        // the cooldown here. Every other code, including 0, passes through untouched.
         if (IsUnsafeTeardownCode(rc))
         {
             ArmPinFailCooldown(rc, nameof(NoteOp));
@@ -838,7 +839,8 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     }
 
     private static bool IsUnsafeTeardownCode(int rc) =>
-        rc is (>= 1 and <= 4) or 9 or (>= 49 and <= 56);
+        rc is (>= FidoConstants.FIDO_ERR_RX_INVALID_CBOR and <= FidoConstants.FIDO_ERR_TX)
+            or FidoConstants.FIDO_ERR_INTERNAL or (>= 49 and <= 56);
 
     private void ReleaseGate()
     {

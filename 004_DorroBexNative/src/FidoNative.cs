@@ -155,10 +155,8 @@ internal static class FidoNative
     public static bool fido_cbor_info_options_value_ptr(nint ci, nuint i) =>
         Marshal.ReadByte(fido_cbor_info_options_value_array(ci), checked((int)i)) != 0;
 
-    /// <summary>
-    /// libfido2 沒有 maxPINLength 的 getter：CTAP2 的 PIN 上限固定為 63 bytes。
-    /// </summary>
-    public static ulong fido_cbor_info_maxpinlen(nint ci) => 63;
+    [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern ulong fido_cbor_info_maxpinlen(nint ci);
 
     [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
     public static extern ulong fido_cbor_info_minpinlen(nint ci);

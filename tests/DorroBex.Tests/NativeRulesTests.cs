@@ -10,13 +10,14 @@ public class NativeRulesTests
 {
     [Theory]
     [InlineData(0, FidoNativeError.Ok)]
-    [InlineData(3, FidoNativeError.DeviceDisconnected)]
+    [InlineData(-3, FidoNativeError.DeviceDisconnected)]
     [InlineData(0x31, FidoNativeError.PinInvalid)]
     [InlineData(0x33, FidoNativeError.PinAuthBlocked)]
     [InlineData(0x37, FidoNativeError.PinPolicyViolation)]
     [InlineData(0x27, FidoNativeError.NotAllowed)]
     [InlineData(0x2F, FidoNativeError.ActionTimeout)]
-    [InlineData(-2, FidoNativeError.NotFound)]
+    [InlineData(-10, FidoNativeError.NotFound)]
+    [InlineData(-9, FidoNativeError.InternalError)]
     [InlineData(0x7F, FidoNativeError.Unknown)]
     public void Mapper_turns_a_code_into_its_category_and_message(int code, FidoNativeError expected)
     {
@@ -29,11 +30,11 @@ public class NativeRulesTests
     [Fact]
     public void Timeout_normalizer_maps_transport_errors_and_only_reset_maps_not_found()
     {
-        Assert.Equal(58, FidoTimeoutNormalizer.NormalizePinAuthTimeout(2));
-        Assert.Equal(-2, FidoTimeoutNormalizer.NormalizePinAuthTimeout(-2));
+        Assert.Equal(58, FidoTimeoutNormalizer.NormalizePinAuthTimeout(-2));
+        Assert.Equal(-10, FidoTimeoutNormalizer.NormalizePinAuthTimeout(-10));
         Assert.Equal(0x31, FidoTimeoutNormalizer.NormalizePinAuthTimeout(0x31));
-        Assert.Equal(58, FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(-2));
-        Assert.Equal(58, FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(4));
+        Assert.Equal(58, FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(-10));
+        Assert.Equal(58, FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(-4));
         Assert.Equal(0x30, FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(0x30));
     }
 
@@ -41,7 +42,7 @@ public class NativeRulesTests
     public void Status_names_format_negative_codes_in_decimal_and_others_in_hex()
     {
         Assert.Equal("0x31 (49) CTAP2_ERR_PIN_INVALID", CtapStatusNames.Format(0x31));
-        Assert.Equal("-2 (FIDO_ERR_NOTFOUND)", CtapStatusNames.Format(-2));
+        Assert.Equal("-10 (FIDO_ERR_NOTFOUND)", CtapStatusNames.Format(-10));
         Assert.Equal("0x7E (126) UNKNOWN_STATUS(0x7E)", CtapStatusNames.Format(0x7E));
     }
 

@@ -1,4 +1,6 @@
+using DorroBex.Core.Results;
 using DorroBex.Native;
+using DorroBex.Native.Interop;
 
 namespace DorroBex.Tests;
 
@@ -16,10 +18,10 @@ public class NativeTests
     {
         var factory = new WindowsFidoDeviceSessionFactory();
         var first = Assert.Throws<FidoException>(() => factory.Open("/dev/hidraw-none", 0));
-        Assert.Equal(-9, first.NativeCode); // libfido2 FIDO_ERR_INTERNAL
-        // gateTimeoutMs 0 refuses at once with code 9 ("busy") if the first open kept the gate.
+        Assert.Equal(FidoConstants.FIDO_ERR_INTERNAL, first.NativeCode);
+        Assert.Equal(FidoNativeError.InternalError, FidoResult.Fail(first.NativeCode).Error);
+        // gateTimeoutMs 0 refuses at once with a "busy" message if the first open kept the gate.
         var second = Assert.Throws<FidoException>(() => factory.Open("/dev/hidraw-none", 0));
-        Assert.Equal(first.NativeCode, second.NativeCode);
-        Assert.Contains("code=", second.Message);
+        Assert.StartsWith("無法開啟裝置", second.Message);
     }
 }

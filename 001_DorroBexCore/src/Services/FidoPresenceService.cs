@@ -100,9 +100,9 @@ public sealed class FidoPresenceService : IFidoPresenceService
                     catch (CydenixResetException ex)
                     {
                         _logger.LogWarning(ex, "讀取 CYDENIX key 標記失敗，Path={Path}", path);
-                        // A NativeCode of 0 is replaced by 9, so a failure never carries 0, which
-                        // is FIDO_OK.
-                        return new UnlockOutcome(FidoResult.Fail(ex.NativeCode != 0 ? ex.NativeCode : 9), false);
+                        // A NativeCode of 0 is replaced by FIDO_ERR_INTERNAL, so a failure never
+                        // carries 0, which is FIDO_OK.
+                        return new UnlockOutcome(FidoResult.Fail(ex.NativeCode != 0 ? ex.NativeCode : FidoConstants.FIDO_ERR_INTERNAL), false);
                     }
 
                     // A null MarkerValid is rejected the same as false.

@@ -4,6 +4,7 @@ using DorroBex.Core.Cydenix;
 using DorroBex.Core.Results;
 using DorroBex.Native;
 using DorroBex.Native.Diagnostics;
+using DorroBex.Native.Interop;
 
 namespace DorroBex.Core.Services;
 
@@ -167,13 +168,13 @@ public sealed class FidoResetService : IFidoResetService
     private static ResetOutcome Failure(CydenixResetException e, IPendingCydenixRewrite? pending = null)
     {
         // Cancel, touch timeout and expired window map to fixed codes. Other errors keep the
-        // native code, or 0x09 when that is zero.
+        // native code, or FIDO_ERR_INTERNAL when that is zero.
         var raw = e.Error switch
         {
             CydenixResetError.Cancelled => 0x2D,
             CydenixResetError.TouchTimeout => 0x3A,
             CydenixResetError.ResetWindowExpired => 0x30,
-            _ => e.NativeCode != 0 ? e.NativeCode : 0x09,
+            _ => e.NativeCode != 0 ? e.NativeCode : FidoConstants.FIDO_ERR_INTERNAL,
         };
         var native = FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(raw);
         return new ResetOutcome(FidoResult.Fail(native, CydenixErrorDetail.Format(e.Error.ToString(), e.NativeCode)),

@@ -3,20 +3,13 @@ namespace DorroBex.Native.Diagnostics;
 public static class CtapStatusNames
 {
     /// <summary>
-    /// Names cover both libfido2 codes (negative and small positive) and CTAP2 status bytes.
+    /// Names cover both libfido2's own codes (negative, as in fido/err.h) and CTAP2 status bytes.
     /// Unknown codes return a hex placeholder.
     /// </summary>
     public static string Name(int code) => code switch
     {
         0 => "FIDO_OK / CTAP2_OK",
-        1 => "FIDO_ERR_TX",
-        2 => "FIDO_ERR_RX",
-        3 => "FIDO_ERR_RX_NOT_CBOR",
-        4 => "FIDO_ERR_RX_INVALID_CBOR",
-        5 => "FIDO_ERR_INVALID_PARAM",
         6 => "FIDO_ERR_MISSING_PARAM",
-        8 => "CTAP2_ERR_UP_REQUIRED / USER_PRESENCE",
-        9 => "FIDO_ERR_INTERNAL",
 
         17 => "CTAP2_ERR_CBOR_UNEXPECTED_TYPE",
         18 => "CTAP2_ERR_INVALID_CBOR",
@@ -54,13 +47,22 @@ public static class CtapStatusNames
         60 => "CTAP2_ERR_UV_BLOCKED",
         63 => "CTAP2_ERR_UV_INVALID",
 
-        -1 => "FIDO_ERR_ERR",
-        -2 => "FIDO_ERR_NOTFOUND",
+        -1 => "FIDO_ERR_TX",
+        -2 => "FIDO_ERR_RX",
+        -3 => "FIDO_ERR_RX_NOT_CBOR",
+        -4 => "FIDO_ERR_RX_INVALID_CBOR",
+        -5 => "FIDO_ERR_INVALID_PARAM",
+        -6 => "FIDO_ERR_INVALID_SIG",
+        -7 => "FIDO_ERR_INVALID_ARGUMENT",
+        -8 => "FIDO_ERR_USER_PRESENCE_REQUIRED",
+        -9 => "FIDO_ERR_INTERNAL",
+        -10 => "FIDO_ERR_NOTFOUND",
+        -11 => "FIDO_ERR_COMPRESS",
         _ => $"UNKNOWN_STATUS(0x{code:X2})"
     };
 
     /// <summary>
-    /// Negative codes stay in decimal, e.g. "-2 (FIDO_ERR_NOTFOUND)". Others show hex, decimal and
+    /// Negative codes stay in decimal, e.g. "-10 (FIDO_ERR_NOTFOUND)". Others show hex, decimal and
     /// name, e.g. "0x31 (49) CTAP2_ERR_PIN_INVALID".
     /// </summary>
     public static string Format(int code) =>

@@ -6,14 +6,14 @@ namespace DorroBex.Native.Interop
     public static class FidoConstants
     {
         public const int FIDO_OK = 0x00;
-        public const int FIDO_ERR_TX = 0x01;
-        public const int FIDO_ERR_RX = 0x02;
-        public const int FIDO_ERR_RX_NOT_CBOR = 0x03;
-        public const int FIDO_ERR_RX_INVALID_CBOR = 0x04;
-        public const int FIDO_ERR_INVALID_PARAM = 0x05;
+        public const int FIDO_ERR_TX = -1;
+        public const int FIDO_ERR_RX = -2;
+        public const int FIDO_ERR_RX_NOT_CBOR = -3;
+        public const int FIDO_ERR_RX_INVALID_CBOR = -4;
+        public const int FIDO_ERR_INVALID_PARAM = -5;
         public const int FIDO_ERR_MISSING_PARAM = 0x06;
-        public const int FIDO_ERR_USER_PRESENCE_REQUIRED = 0x08;
-        public const int FIDO_ERR_INTERNAL = 0x09;
+        public const int FIDO_ERR_USER_PRESENCE_REQUIRED = -8;
+        public const int FIDO_ERR_INTERNAL = -9;
         public const int FIDO_ERR_CBOR_UNEXPECTED_TYPE = 0x11;
         public const int FIDO_ERR_INVALID_CBOR = 0x12;
         public const int FIDO_ERR_MISSING_PARAMETER = 0x14;
@@ -50,13 +50,13 @@ namespace DorroBex.Native.Interop
         public const int FIDO_ERR_UV_BLOCKED = 0x3c;
         public const int FIDO_ERR_UV_INVALID = 0x3f;
         /// <summary>
-        /// The two negative codes sit outside the non-negative range above, so they never clash
-        /// with those statuses.
+        /// libfido2's own codes (fido/err.h) are negative, so they never clash with the CTAP2
+        /// statuses above. FIDO_ERR_ERR is not one of them and shares -1 with FIDO_ERR_TX.
         /// </summary>
         public const int FIDO_ERR_ERR = -1;
-        public const int FIDO_ERR_NOTFOUND = -2;
+        public const int FIDO_ERR_NOTFOUND = -10;
         /// <summary>
-        /// Debug flag, not a status; it equals FIDO_ERR_TX, so never compare results against it.
+        /// Debug flag for fido_init, not a status, so never compare results against it.
         /// </summary>
         public const int FIDO_DEBUG = 0x01;
 

@@ -3,16 +3,16 @@ namespace DorroBex.Native.Interop;
 public static class FidoErrorMapper
 {
     /// <summary>
-    /// Several raw codes share one category; for example 1 to 4 all mean the device is
-    /// disconnected. Codes not listed here map to Unknown.
+    /// Several raw codes share one category; for example libfido2's transport and receive errors
+    /// (-1 to -4) all mean the device is disconnected. Codes not listed here map to Unknown.
     /// </summary>
     public static FidoNativeError ToNativeError(int code) => code switch
     {
         0 => FidoNativeError.Ok,
-        1 => FidoNativeError.DeviceDisconnected,
-        2 => FidoNativeError.DeviceDisconnected,
-        3 => FidoNativeError.DeviceDisconnected,
-        4 => FidoNativeError.DeviceDisconnected,
+        FidoConstants.FIDO_ERR_TX => FidoNativeError.DeviceDisconnected,
+        FidoConstants.FIDO_ERR_RX => FidoNativeError.DeviceDisconnected,
+        FidoConstants.FIDO_ERR_RX_NOT_CBOR => FidoNativeError.DeviceDisconnected,
+        FidoConstants.FIDO_ERR_RX_INVALID_CBOR => FidoNativeError.DeviceDisconnected,
         49 => FidoNativeError.PinInvalid,
         50 => FidoNativeError.PinBlocked,
         53 => FidoNativeError.PinNotSet,
@@ -29,19 +29,19 @@ public static class FidoErrorMapper
         43 => FidoNativeError.Unsupported,
         38 => FidoNativeError.Unsupported,
         46 => FidoNativeError.NoCredentials,
-        -2 => FidoNativeError.NotFound,
+        FidoConstants.FIDO_ERR_NOTFOUND => FidoNativeError.NotFound,
         34 => FidoNativeError.InvalidCredential,
         40 => FidoNativeError.KeyStoreFull,
         25 => FidoNativeError.CredentialExcluded,
         60 => FidoNativeError.UvBlocked,
         63 => FidoNativeError.UvInvalid,
-        9 => FidoNativeError.InternalError,
+        FidoConstants.FIDO_ERR_INTERNAL => FidoNativeError.InternalError,
         _ => FidoNativeError.Unknown
     };
 
     /// <summary>
     /// Ok yields an empty string, so callers can show nothing on success. The ActionTimeout text is
-    /// also what normalized codes (1 to 4, and -2 on reset) reach.
+    /// also what normalized codes (-1 to -4, and FIDO_ERR_NOTFOUND on reset) reach.
     /// </summary>
     public static string ToUserMessage(FidoNativeError error) => error switch
     {
