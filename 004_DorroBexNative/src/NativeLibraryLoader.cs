@@ -35,7 +35,7 @@ public static class NativeLibraryLoader
         ["zlib1.dll", "crypto-56.dll", "cbor.dll"];
 
     /// <summary>
-    /// 簽章憑證 Subject 必須包含的發行者片段。
+    /// 簽章憑證 Subject 必須含有的發行者屬性（整個屬性相符，不是子字串）。
     /// </summary>
     private const string ExpectedPublisher = "O=Yubico AB";
 

@@ -73,7 +73,7 @@ internal static class AuthenticodeVerifier
     private const int RevocationCheckTimeoutMs = 3000;
 
     /// <summary>
-    /// 驗證檔案簽章，且簽署者 Subject 包含指定片段。
+    /// 驗證檔案簽章，且簽署者 Subject 含有與指定片段完全相同的屬性（例如 O=Yubico AB）。
     ///
     /// 撤銷檢查採用「寬鬆模式」（soft-fail）：
     /// 先做完整撤銷檢查；只有在明確確認憑證已被撤銷時才拒絕，
@@ -101,8 +101,14 @@ internal static class AuthenticodeVerifier
             // reported by the catch below.
             using var cert = X509Certificate.CreateFromSignedFile(filePath);
             using var cert2 = new X509Certificate2(cert);
-            // Case-insensitive substring match anywhere in the distinguished-name string.
-            if (!cert2.Subject.Contains(expectedSubjectFragment, StringComparison.OrdinalIgnoreCase))
+            // The fragment is one attribute such as "O=Yubico AB". A subject attribute of the same
+            // type must equal its value (case-insensitive); text that merely contains it, as in a
+            // longer organisation name or another field, does not count.
+            var expected = new X500DistinguishedName(expectedSubjectFragment).EnumerateRelativeDistinguishedNames().Single();
+            if (!cert2.SubjectName.EnumerateRelativeDistinguishedNames().Any(rdn =>
+                    !rdn.HasMultipleElements
+                    && rdn.GetSingleElementType().Value == expected.GetSingleElementType().Value
+                    && string.Equals(rdn.GetSingleElementValue(), expected.GetSingleElementValue(), StringComparison.OrdinalIgnoreCase)))
             {
                 error = $"簽署者不符（{name}）：預期包含「{expectedSubjectFragment}」，" +
                         $"實際為「{cert2.Subject}」";
@@ -230,6 +236,8 @@ internal static class AuthenticodeVerifier
         }
         finally
         {
+            // StructureToPtr made a native copy of the path string; it is freed here with the buffer.
+            Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr);
             Marshal.FreeHGlobal(fileInfoPtr);
         }
     }

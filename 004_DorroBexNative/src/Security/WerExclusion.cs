@@ -13,7 +13,7 @@ public static class WerExclusion
 {
     private static bool _applied;
 
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    [DllImport("wer.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern int WerAddExcludedApplication(string pwzExeName,
         [MarshalAs(UnmanagedType.Bool)] bool bAllUsers);
 
