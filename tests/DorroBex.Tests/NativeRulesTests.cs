@@ -12,7 +12,7 @@ public class NativeRulesTests
     [InlineData(0, FidoNativeError.Ok)]
     [InlineData(-3, FidoNativeError.DeviceDisconnected)]
     [InlineData(0x31, FidoNativeError.PinInvalid)]
-    [InlineData(0x33, FidoNativeError.PinAuthBlocked)]
+    [InlineData(0x33, FidoNativeError.PinAuthInvalid)]
     [InlineData(0x37, FidoNativeError.PinPolicyViolation)]
     [InlineData(0x27, FidoNativeError.NotAllowed)]
     [InlineData(0x2F, FidoNativeError.ActionTimeout)]

@@ -217,6 +217,7 @@ public static class LocalizationService
             FidoNativeError.PinNotSet => "This key has no PIN yet; set one on the PIN tab first.",
             FidoNativeError.PinRequired => "This operation needs the PIN; enter it first.",
             FidoNativeError.PinAuthBlocked => "PIN checks are blocked for now; replug the key and try again.",
+            FidoNativeError.PinAuthInvalid => "The PIN check was not accepted; enter the PIN again and retry.",
             FidoNativeError.PinPolicyViolation => "The new PIN does not meet the key's requirements (length or characters).",
             FidoNativeError.PinTokenExpired => "The PIN session expired; enter the PIN again.",
             FidoNativeError.NotAllowed => "The key refused the operation. A reset must be done within 5 seconds of plugging in, with a touch.",

@@ -13,6 +13,7 @@ namespace DorroBex.Native.Interop
         PinNotSet,
         PinRequired,
         PinAuthBlocked,
+        PinAuthInvalid,
         PinPolicyViolation,
         PinTokenExpired,
         NotAllowed,
