@@ -107,7 +107,7 @@ public sealed class CydenixResetter
         }
         catch (CydenixResetException e)
         {
-            // Inspection failures are rewrapped with providerRewriteNeeded false because nothing
+            // Inspection failures are rewrapped with cardModified false because nothing
             // has been sent yet.
             throw new CydenixResetException(e.Error, e.Message,
                 cardModified: false, nativeCode: e.NativeCode, inner: e);
