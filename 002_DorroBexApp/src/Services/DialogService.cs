@@ -2,13 +2,6 @@ using System.Windows;
 
 namespace DorroBex.App.Services;
 
-public interface IDialogService
-{
-    void ShowInfo(string title, string message);
-    void ShowError(string title, string message, string? detail = null);
-    Task<bool> ConfirmAsync(string title, string message);
-}
-
 /// <summary>Plain message boxes; a detail, when given, follows the message after a blank line.</summary>
 public sealed class DialogService : IDialogService
 {

@@ -186,6 +186,13 @@ public partial class PinManagementViewModel : ObservableObject
         IsStatusSuccess = false;
         ValidationMessage = "";
         HasValidationError = false;
+        // A running PIN call still holds the PINs it was handed, so, as in ClearPinInputs, their
+        // clear waits for its finally block.
+        if (IsBusy)
+        {
+            _clearInputsWhenIdle = true;
+            return;
+        }
         _currentPinText.Dispose();
         _currentPinText = SecurePin.Empty;
         _newPinText.Dispose();
@@ -267,6 +274,8 @@ public partial class PinManagementViewModel : ObservableObject
         // Read the mode before any await. A success sets HasPin, which would flip IsSettingNewPin
         // before the messages are chosen.
         var isNew = IsSettingNewPin;
+        // The device the call is for; another device may be loaded while it runs.
+        var path = _devicePath;
 
         // A null lease means another device operation holds the gate. The using releases it on
         // every exit path, including the early returns.
@@ -317,10 +326,12 @@ public partial class PinManagementViewModel : ObservableObject
         {
             StatusMessage = isNew ? LocalizationService.Get("Pin.Status.SetSuccess") : LocalizationService.Get("Pin.Status.ChangeSuccess");
             IsStatusSuccess = true;
-            HasPin = true;
+            // Only the device the PIN went to is shown with it; a device loaded meanwhile keeps
+            // its own state.
+            if (string.Equals(_devicePath, path, StringComparison.OrdinalIgnoreCase)) HasPin = true;
             // Only a first PIN is recorded, since a changed PIN was already reported by the
             // device.
-            if (isNew) _pinSetPath = _devicePath;
+            if (isNew) _pinSetPath = path;
             _currentPinText.Dispose();
             _currentPinText = SecurePin.Empty;
             _newPinText.Dispose();
