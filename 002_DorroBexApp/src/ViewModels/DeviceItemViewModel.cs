@@ -100,6 +100,9 @@ public sealed partial class DeviceItemViewModel : ObservableObject
 
     public void NotifyLanguageChanged() => OnLanguageChanged();
 
+    /// <summary>Ends the language subscription once the list drops this item, so it can be collected.</summary>
+    public void Detach() => LocalizationService.LanguageChanged -= OnLanguageChanged;
+
     /// <summary>
     /// Only these two properties carry localised text; every other property stays the same when the
     /// language changes.

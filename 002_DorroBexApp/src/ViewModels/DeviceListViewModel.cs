@@ -234,7 +234,10 @@ public sealed partial class DeviceListViewModel : ObservableObject
         for (var i = Devices.Count - 1; i >= 0; i--)
         {
             if (!byPath.ContainsKey(Devices[i].Path))
+            {
+                Devices[i].Detach();
                 Devices.RemoveAt(i);
+            }
         }
 
         var currentPaths = Devices.Select(d => d.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -328,6 +331,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
 
             // Every await comes before this point, so a cancellation or failure leaves the
             // previous list intact.
+            foreach (var d in Devices)
+                d.Detach();
             Devices.Clear();
             OnPropertyChanged(nameof(ShowEmptyHint));
             // When restoring, selection is cleared silently so listeners see only the final
@@ -380,7 +385,10 @@ public sealed partial class DeviceListViewModel : ObservableObject
         {
             StatusText = LocalizationService.Get("Status.ScanFailed");
             ConnectedPathsChanged?.Invoke(Devices.Select(d => d.Path).ToList());
-            _dialog.ShowError(LocalizationService.Get("Devices.ScanFailedTitle"), LocalizationService.Get("Devices.ScanFailedMessage"), ex.Message);
+            // Only a scan the user or a refresh asked for reports the failure; a background poll
+            // (no auto-select, no notify) just waits for the next tick.
+            if (autoSelectSingle || notifyOnRestore)
+                _dialog.ShowError(LocalizationService.Get("Devices.ScanFailedTitle"), LocalizationService.Get("Devices.ScanFailedMessage"), ex.Message);
 
             if (restorePath != null)
             {

@@ -363,6 +363,11 @@ public partial class MainViewModel : ObservableObject
         {
             IsDeviceUnlocked = false;
             TouchStatusMessage = LocalizationService.Get("Operation.Busy.Message");
+            // This start already took the generation, so an older verify's finally skips its
+            // cleanup; the waiting state is cleared here instead.
+            IsAwaitingTouch = false;
+            IsBusy = DeviceList.IsBusy;
+            RetryTouchCommand.NotifyCanExecuteChanged();
             return;
         }
 
