@@ -1,3 +1,5 @@
+using DorroBex.Native.Interop;
+
 namespace DorroBex.Native;
 
 /// <summary>Authenticator metadata parsed from CTAP2 getInfo response.</summary>
@@ -18,7 +20,7 @@ public sealed record CborInfo(
     /// <summary>
     /// Any masked bit set counts; modality 0 gives false.
     /// </summary>
-    public bool HasBiometricModality => (UvModality & 0x15A) != 0;
+    public bool HasBiometricModality => (UvModality & FidoConstants.FIDO_UV_MODE_BIOMETRIC) != 0;
 
     /// <summary>True if the authenticator reported any FIDO-side biometric capability.</summary>
     public bool IndicatesBiometrics => OptionBioEnroll || OptionUv || HasBiometricModality;

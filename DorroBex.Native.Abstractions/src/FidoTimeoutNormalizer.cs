@@ -12,7 +12,7 @@ public static class FidoTimeoutNormalizer
     {
         // -4..-1: transport / CBOR receive errors -> 58: action timeout
         if (rc is >= FidoConstants.FIDO_ERR_RX_INVALID_CBOR and <= FidoConstants.FIDO_ERR_TX)
-            return 58;
+            return FidoConstants.FIDO_ERR_ACTION_TIMEOUT;
         return rc;
     }
 
@@ -23,9 +23,9 @@ public static class FidoTimeoutNormalizer
     {
         // not found
         if (rc == FidoConstants.FIDO_ERR_NOTFOUND)
-            return 58;
+            return FidoConstants.FIDO_ERR_ACTION_TIMEOUT;
         if (rc is >= FidoConstants.FIDO_ERR_RX_INVALID_CBOR and <= FidoConstants.FIDO_ERR_TX)
-            return 58;
+            return FidoConstants.FIDO_ERR_ACTION_TIMEOUT;
         return NormalizePinAuthTimeout(rc);
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using DorroBex.Native.Interop;
 
 namespace DorroBex.Native;
 
@@ -16,7 +17,7 @@ public static class FidoDeviceEnumerator
     /// </summary>
     public static IReadOnlyList<DeviceEntry> EnumerateDevicePaths()
     {
-        const nuint MaxAllocated = 64;
+        const nuint MaxAllocated = FidoConstants.FIDO_MAX_DEVICES;
         nint devInfoList = FidoNative.fido_dev_info_new(MaxAllocated);
         if (devInfoList == IntPtr.Zero)
             return Array.Empty<DeviceEntry>();

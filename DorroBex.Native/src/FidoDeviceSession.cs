@@ -244,7 +244,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         {
             var meta = FidoNative.fido_credman_metadata_new();
             // An allocation failure returns -1, FIDO_ERR_TX's value, so NoteOp arms the cooldown.
-            if (meta == nint.Zero) return NoteOp(-1);
+            if (meta == nint.Zero) return NoteOp(FidoConstants.FIDO_ERR_ERR);
             try
             {
                 ApplyPinAuthIoTimeout();
@@ -278,7 +278,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         try
         {
             var rp = FidoNative.fido_credman_rp_new();
-            if (rp == nint.Zero) return (NoteOp(-1), new());
+            if (rp == nint.Zero) return (NoteOp(FidoConstants.FIDO_ERR_ERR), new());
             try
             {
                 ApplyPinAuthIoTimeout();
@@ -323,7 +323,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         try
         {
             var rk = FidoNative.fido_credman_rk_new();
-            if (rk == nint.Zero) return (NotePinAuthOp(-1), new());
+            if (rk == nint.Zero) return (NotePinAuthOp(FidoConstants.FIDO_ERR_ERR), new());
             try
             {
                 ApplyPinAuthIoTimeout();
@@ -368,7 +368,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     {
         ThrowIfDisposed();
         // An empty id returns -1 without contacting the device or arming the cooldown.
-        if (credentialId.Length == 0) return -1;
+        if (credentialId.Length == 0) return FidoConstants.FIDO_ERR_ERR;
 
         // Pinned so the native call reads from a fixed address; it is freed only after that call
         // has returned.
@@ -398,7 +398,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         // This local credential only carries the id and the new user fields for
         // updateUserInformation; nothing is created on the device.
         var cred = FidoNative.fido_cred_new();
-        if (cred == nint.Zero) return -1;
+        if (cred == nint.Zero) return FidoConstants.FIDO_ERR_ERR;
         try
         {
             // libfido2 copies the id into cred, so the pin is released right after the setter.
@@ -497,7 +497,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
             if (ct.IsCancellationRequested)
             {
                 CancelPendingSafe();
-                return NoteOp(45);
+                return NoteOp(FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL);
             }
             return NoteOp(NormalizeResetPresenceTimeout(rc));
         }
@@ -558,7 +558,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
                 if (ct.IsCancellationRequested)
                 {
                     CancelPendingSafe();
-                    return NoteOp(45);
+                    return NoteOp(FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL);
                 }
                 int slice = (int)Math.Min(200, timeoutMs - sw.ElapsedMilliseconds);
                 if (slice <= 0) break;
@@ -589,7 +589,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
             }
             // Time ran out without a touch; the outstanding request is cancelled before returning.
             CancelPendingSafe();
-            return NoteOp(58);
+            return NoteOp(FidoConstants.FIDO_ERR_ACTION_TIMEOUT);
         }
         catch
         {
@@ -615,7 +615,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
             int rc;
             // Setter failures return their raw code without NoteOp, so they never arm the
             // cooldown.
-            if ((rc = FidoNative.fido_cred_set_type(cred, -7)) != 0) return rc;
+            if ((rc = FidoNative.fido_cred_set_type(cred, FidoConstants.COSE_ES256)) != 0) return rc;
             if ((rc = FidoNative.fido_cred_set_clientdata_hash(cred,
                     request.ClientDataHash, (nuint)request.ClientDataHash.Length)) != 0) return rc;
             if ((rc = FidoNative.fido_cred_set_rp(cred, request.RpId, request.RpName)) != 0) return rc;
@@ -623,9 +623,9 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
                     request.UserId, (nuint)request.UserId.Length,
                     request.UserName, request.UserName,  /* display_name = userName 以簡化 */
                     null)) != 0) return rc;
-            if ((rc = FidoNative.fido_cred_set_rk(cred, request.ResidentKey ? 2 : 0)) != 0) return rc;
+            if ((rc = FidoNative.fido_cred_set_rk(cred, request.ResidentKey ? FidoConstants.FIDO_OPT_TRUE : FidoConstants.FIDO_OPT_OMIT)) != 0) return rc;
             if ((rc = FidoNative.fido_cred_set_extensions(cred,
-                    request.HmacSecret ? 1 : 0)) != 0) return rc;
+                    request.HmacSecret ? FidoConstants.FIDO_EXT_HMAC_SECRET : 0)) != 0) return rc;
             // Zero leaves credProtect unset.
             if (request.CredProtect != 0)
                 if ((rc = FidoNative.fido_cred_set_prot(cred, request.CredProtect)) != 0) return rc;
@@ -643,7 +643,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
                 detail: $"rp={request.RpId}");
             // Cancellation takes precedence over rc, so a request cancelled after the device
             // answered still returns 45 and no result.
-            if (ct.IsCancellationRequested) return NoteOp(45);
+            if (ct.IsCancellationRequested) return NoteOp(FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL);
             if (rc != 0) return NoteOp(rc);
 
             // 讀取結果（指標屬於 cred 物件內部，cred 釋放前要先複製）
@@ -685,7 +685,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
                     request.ClientDataHash, (nuint)request.ClientDataHash.Length)) != 0) return rc;
             if ((rc = FidoNative.fido_assert_set_rp(assert, request.RpId)) != 0) return rc;
             if ((rc = FidoNative.fido_assert_set_up(assert,
-                    request.UserPresence ? 2 : 1)) != 0) return rc;
+                    request.UserPresence ? FidoConstants.FIDO_OPT_TRUE : FidoConstants.FIDO_OPT_FALSE)) != 0) return rc;
 
             ApplyIoTimeout(request.TimeoutMs);
 
@@ -696,7 +696,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
             rc = CallNative(nameof(FidoNative.fido_dev_get_assert), "authenticatorGetAssertion",
                 () => FidoNative.fido_dev_get_assert(_dev, assert, nint.Zero),
                 detail: $"rp={request.RpId} up={request.UserPresence}");
-            if (ct.IsCancellationRequested) return NoteOp(45);
+            if (ct.IsCancellationRequested) return NoteOp(FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL);
             if (rc != 0) return NoteOp(rc);
 
             // Produces one result per assertion returned; zero assertions gives an empty list with
@@ -840,7 +840,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
 
     private static bool IsUnsafeTeardownCode(int rc) =>
         rc is (>= FidoConstants.FIDO_ERR_RX_INVALID_CBOR and <= FidoConstants.FIDO_ERR_TX)
-            or FidoConstants.FIDO_ERR_INTERNAL or (>= 49 and <= 56);
+            or FidoConstants.FIDO_ERR_INTERNAL or (>= FidoConstants.FIDO_ERR_PIN_INVALID and <= FidoConstants.FIDO_ERR_PIN_TOKEN_EXPIRED);
 
     private void ReleaseGate()
     {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using DorroBex.Native.Interop;
 using DorroBex.Native.Security;
 
 namespace DorroBex.Native;
@@ -130,7 +131,7 @@ public static class NativeLibraryLoader
             RegisterDllImportResolver(appDir);
 
             // 初始化 libfido2 庫
-            FidoNative.fido_init(debugMode ? 1 : 0);
+            FidoNative.fido_init(debugMode ? FidoConstants.FIDO_DEBUG : 0);
 
             // Set only after every step succeeds. A throw anywhere leaves it false, so the next
             // call retries the whole sequence.

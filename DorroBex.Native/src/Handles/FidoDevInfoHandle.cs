@@ -1,4 +1,5 @@
 using System;
+using DorroBex.Native.Interop;
 using Microsoft.Win32.SafeHandles;
 
 namespace DorroBex.Native.Handles;
@@ -13,7 +14,7 @@ public sealed class FidoDevInfoHandle : SafeHandleZeroOrMinusOneIsInvalid
     /// <summary>
     /// The default of 64 caps how many entries one enumeration can hold.
     /// </summary>
-    public FidoDevInfoHandle(int maxDevices = 64) : base(ownsHandle: true)
+    public FidoDevInfoHandle(int maxDevices = FidoConstants.FIDO_MAX_DEVICES) : base(ownsHandle: true)
     {
         IntPtr ptr = FidoNative.fido_dev_info_new((UIntPtr)maxDevices);
         if (ptr == IntPtr.Zero)
