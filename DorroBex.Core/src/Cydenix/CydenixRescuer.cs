@@ -1,4 +1,5 @@
 using DorroBex.Native;
+using DorroBex.Native.Interop;
 
 namespace DorroBex.Core.Cydenix;
 
@@ -67,7 +68,7 @@ public sealed class CydenixRescuer
                 $"已超過插入後 10 秒（{elapsed} ms），沒有送出還原指令。");
         _onProgress?.Invoke("Rescue.Progress.Reset");
         var rc = _session.Reset(CydenixResetter.ResetTouchTimeoutMs, ct);
-        if (rc != 0)
+        if (rc != FidoConstants.FIDO_OK)
         {
             var failure = CydenixResetter.ResetError(rc, ct);
             throw new CydenixRescueException(failure.Error switch

@@ -186,9 +186,9 @@ public sealed class CydenixResetter
         // Caller cancellation overrides any code. Unlisted codes become ResetFailed.
         var error = ct.IsCancellationRequested ? CydenixResetError.Cancelled : rc switch
         {
-            0x2D => CydenixResetError.Cancelled,
-            0x2F or 0x3A => CydenixResetError.TouchTimeout,
-            0x30 => CydenixResetError.ResetWindowExpired,
+            FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL => CydenixResetError.Cancelled,
+            FidoConstants.FIDO_ERR_USER_ACTION_TIMEOUT or FidoConstants.FIDO_ERR_ACTION_TIMEOUT => CydenixResetError.TouchTimeout,
+            FidoConstants.FIDO_ERR_NOT_ALLOWED => CydenixResetError.ResetWindowExpired,
             _ => CydenixResetError.ResetFailed,
         };
 

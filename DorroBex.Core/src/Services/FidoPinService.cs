@@ -52,7 +52,7 @@ public sealed class FidoPinService : IFidoPinService
         DorroBex.Native.IFidoDeviceSession? session = null;
         try
         {
-            session = _sessionFactory.Open(path, -1);
+            session = _sessionFactory.Open(path, Timeout.Infinite);
 
             int rc = session.SetPin(newPin, oldPin);
             if (rc == FidoConstants.FIDO_OK)
@@ -88,7 +88,7 @@ public sealed class FidoPinService : IFidoPinService
     {
         try
         {
-            using var session = _sessionFactory.Open(path, -1);
+            using var session = _sessionFactory.Open(path, Timeout.Infinite);
             // retryCount is only used when rc is FIDO_OK.
             int rc = session.GetRetryCount(out int retryCount);
             if (rc == FidoConstants.FIDO_OK)

@@ -72,7 +72,7 @@ public sealed class FidoPresenceService : IFidoPresenceService
             // The session is opened outside the using so the cancel callback can capture it. The
             // registration is disposed before the session, so the callback cannot start after the
             // handle is released.
-            IFidoDeviceSession session = _sessionFactory.Open(path, -1);
+            IFidoDeviceSession session = _sessionFactory.Open(path, Timeout.Infinite);
 
             using (session)
             using (ct.Register(() =>

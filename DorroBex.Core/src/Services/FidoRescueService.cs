@@ -106,7 +106,7 @@ public sealed class FidoRescueService : IFidoRescueService
         IFidoDeviceSession? session = null;
         try
         {
-            session = _sessionFactory.Open(path, -1);
+            session = _sessionFactory.Open(path, Timeout.Infinite);
             var rescuer = new CydenixRescuer(session, key => progress?.Report(key), null);
             // The registration ends when the try block is left, before the catch and finally
             // blocks run. A default registration is used when the token can never be cancelled.

@@ -98,7 +98,7 @@ public sealed class FidoResetService : IFidoResetService
             resetKey = _policy.LoadResetKey();
             // The session and reset key are owned here until a pending rewrite takes them over;
             // the reset flag marks that handover.
-            session = _sessionFactory.Open(path, -1);
+            session = _sessionFactory.Open(path, Timeout.Infinite);
             var sink = new ProgressSink { Target = progress };   // 可變委派目標：PendingRewrite 重試可換掉
             var resetter = new CydenixResetter(session, sink.Report);
             // This registration ends with the inner block, so the caller's token no longer reaches
@@ -135,7 +135,7 @@ public sealed class FidoResetService : IFidoResetService
         catch (OperationCanceledException)
         {
             return new ResetOutcome(
-                FidoResult.Fail(0x2D, null),
+                FidoResult.Fail(FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL, null),
                 CydenixResetError.Cancelled, markerRewritten: false, cardModified: false);
         }
         catch (FidoException ex)
@@ -171,9 +171,9 @@ public sealed class FidoResetService : IFidoResetService
         // native code, or FIDO_ERR_INTERNAL when that is zero.
         var raw = e.Error switch
         {
-            CydenixResetError.Cancelled => 0x2D,
-            CydenixResetError.TouchTimeout => 0x3A,
-            CydenixResetError.ResetWindowExpired => 0x30,
+            CydenixResetError.Cancelled => FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL,
+            CydenixResetError.TouchTimeout => FidoConstants.FIDO_ERR_ACTION_TIMEOUT,
+            CydenixResetError.ResetWindowExpired => FidoConstants.FIDO_ERR_NOT_ALLOWED,
             _ => e.NativeCode != 0 ? e.NativeCode : FidoConstants.FIDO_ERR_INTERNAL,
         };
         var native = FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(raw);
@@ -187,7 +187,7 @@ public sealed class FidoResetService : IFidoResetService
         IFidoDeviceSession? session = null;
         try
         {
-            session = _sessionFactory.Open(path, -1);
+            session = _sessionFactory.Open(path, Timeout.Infinite);
 
             // The session is assigned before registering, so the callback always has a session to
             // cancel.
@@ -214,13 +214,13 @@ public sealed class FidoResetService : IFidoResetService
                 if (IsCancelCode(rc) || ct.IsCancellationRequested)
                 {
                     session.CancelPending();
-                    return FidoResult.Fail(0x2D, null);
+                    return FidoResult.Fail(FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL, null);
                 }
 
                 // Normalize before testing, so a remapped presence timeout is reported as a
                 // failure with its normalized code.
                 rc = FidoTimeoutNormalizer.NormalizeResetPresenceTimeout(rc);
-                if (rc != 0)
+                if (rc != FidoConstants.FIDO_OK)
                 {
                     session.CancelPending();
                     return FailReset(rc);
@@ -239,7 +239,7 @@ public sealed class FidoResetService : IFidoResetService
                 if (IsCancelCode(rc) || ct.IsCancellationRequested)
                 {
                     session.CancelPending();
-                    return FidoResult.Fail(0x2D, null);
+                    return FidoResult.Fail(FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL, null);
                 }
 
                 var raw2 = rc;
@@ -253,7 +253,7 @@ public sealed class FidoResetService : IFidoResetService
                         rc);
                 }
 
-                if (rc == 0)
+                if (rc == FidoConstants.FIDO_OK)
                 {
                     _logger.LogInformation("雙觸碰重置成功：{Path}", path);
                     return FidoResult.Ok();
@@ -293,7 +293,7 @@ public sealed class FidoResetService : IFidoResetService
     }
 
     private static bool IsCancelCode(int rc) =>
-        rc == 0x2D;
+        rc == FidoConstants.FIDO_ERR_KEEPALIVE_CANCEL;
 
     /// <summary>
     /// The detail reads as the status name, then " — " and the extra text when there is any.
