@@ -101,65 +101,58 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     public unsafe CborInfo GetCborInfo()
     {
         ThrowIfDisposed();
+        var ci = FidoNative.fido_cbor_info_new();
+        // An allocation failure or a failed GetInfo yields CborInfo.Default rather than an
+        // error code or exception.
+        if (ci == nint.Zero) return CborInfo.Default;
         try
         {
-            var ci = FidoNative.fido_cbor_info_new();
-            // An allocation failure or a failed GetInfo yields CborInfo.Default rather than an
-            // error code or exception.
-            if (ci == nint.Zero) return CborInfo.Default;
-            try
-            {
-                var rc = CallNative(nameof(FidoNative.fido_dev_get_cbor_info), "authenticatorGetInfo",
-                    () => FidoNative.fido_dev_get_cbor_info(_dev, ci));
-                if (rc != 0) return CborInfo.Default;
+            var rc = CallNative(nameof(FidoNative.fido_dev_get_cbor_info), "authenticatorGetInfo",
+                () => FidoNative.fido_dev_get_cbor_info(_dev, ci));
+            if (rc != 0) return CborInfo.Default;
 
-                // Stays "CTAP2" unless the versions list contains exactly "FIDO_2_1".
-                var minor = "CTAP2";
+            // Stays "CTAP2" unless the versions list contains exactly "FIDO_2_1".
+            var minor = "CTAP2";
+            {
+                var vlen = FidoNative.fido_cbor_info_versions_len(ci);
+                for (nuint i = 0; i < vlen; i++)
                 {
-                    var vlen = FidoNative.fido_cbor_info_versions_len(ci);
-                    for (nuint i = 0; i < vlen; i++)
+                    if (Marshal.PtrToStringUTF8(FidoNative.fido_cbor_info_versions_ptr(ci, i)) == "FIDO_2_1")
                     {
-                        if (Marshal.PtrToStringUTF8(FidoNative.fido_cbor_info_versions_ptr(ci, i)) == "FIDO_2_1")
-                        {
-                            minor = "CTAP2.1";
-                            break;
-                        }
+                        minor = "CTAP2.1";
+                        break;
                     }
                 }
-
-                bool bioEnroll = false, uv = false;
-                {
-                    var olen = FidoNative.fido_cbor_info_options_len(ci);
-                    for (nuint i = 0; i < olen; i++)
-                    {
-                        var name = Marshal.PtrToStringUTF8(FidoNative.fido_cbor_info_options_name_ptr(ci, i));
-                        if (string.IsNullOrEmpty(name)) continue;
-                        // The option value is read and discarded. The flag is set by the presence
-                        // of the option name alone.
-                        _ = FidoNative.fido_cbor_info_options_value_ptr(ci, i);
-                        if (name.Equals("bioEnroll", StringComparison.Ordinal)) bioEnroll = true;
-                        else if (name.Equals("uv", StringComparison.Ordinal)) uv = true;
-                    }
-                }
-
-                var maxPinLen = (int)FidoNative.fido_cbor_info_maxpinlen(ci);
-                var minPinLen = (int)FidoNative.fido_cbor_info_minpinlen(ci);
-                var rkRemaining = FidoNative.fido_cbor_info_rk_remaining(ci);
-                var uvModality = FidoNative.fido_cbor_info_uv_modality(ci);
-
-                return new CborInfo(maxPinLen, minPinLen, rkRemaining, minor, uvModality,
-                     bioEnroll, uv);
             }
-            finally
+
+            bool bioEnroll = false, uv = false;
             {
-                // Freed only after every value has been copied out; the marshalled strings are
-                // managed copies.
-                FidoNative.fido_cbor_info_free(ref ci);
+                var olen = FidoNative.fido_cbor_info_options_len(ci);
+                for (nuint i = 0; i < olen; i++)
+                {
+                    var name = Marshal.PtrToStringUTF8(FidoNative.fido_cbor_info_options_name_ptr(ci, i));
+                    if (string.IsNullOrEmpty(name)) continue;
+                    // The option value is read and discarded. The flag is set by the presence
+                    // of the option name alone.
+                    _ = FidoNative.fido_cbor_info_options_value_ptr(ci, i);
+                    if (name.Equals("bioEnroll", StringComparison.Ordinal)) bioEnroll = true;
+                    else if (name.Equals("uv", StringComparison.Ordinal)) uv = true;
+                }
             }
+
+            var maxPinLen = (int)FidoNative.fido_cbor_info_maxpinlen(ci);
+            var minPinLen = (int)FidoNative.fido_cbor_info_minpinlen(ci);
+            var rkRemaining = FidoNative.fido_cbor_info_rk_remaining(ci);
+            var uvModality = FidoNative.fido_cbor_info_uv_modality(ci);
+
+            return new CborInfo(maxPinLen, minPinLen, rkRemaining, minor, uvModality,
+                 bioEnroll, uv);
         }
-        catch
+        finally
         {
-            throw;
+            // Freed only after every value has been copied out; the marshalled strings are
+            // managed copies.
+            FidoNative.fido_cbor_info_free(ref ci);
         }
     }
 
@@ -183,27 +176,20 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     public int SetPin(SecurePin newPin, SecurePin? oldPin)
     {
         ThrowIfDisposed();
-        try
-        {
-            ApplyPinAuthIoTimeout();
-            // This only picks the log label. Set versus change follows from oldPinBuf.Ptr, which
-            // is zero when oldPin is null.
-            var isChange = oldPin is not null;
-            // Both buffers stay pinned until the method returns. They are then zeroed and unpinned
-            // in reverse order of declaration.
-            using var newPinBuf = PinnedPinBuffer.Pin(newPin);
-            using var oldPinBuf = PinnedPinBuffer.Pin(oldPin);
-            var rc = CallNative(nameof(FidoNative.fido_dev_set_pin),
-                isChange ? "clientPIN.changePin" : "clientPIN.setPin",
-                () => FidoNative.fido_dev_set_pin(_dev, newPinBuf.Ptr, oldPinBuf.Ptr),
-                detail: "PIN bytes not logged");
-            rc = NormalizePinAuthTimeout(rc);
-            return NotePinAuthOp(rc);
-        }
-        catch
-        {
-            throw;
-        }
+        ApplyPinAuthIoTimeout();
+        // This only picks the log label. Set versus change follows from oldPinBuf.Ptr, which
+        // is zero when oldPin is null.
+        var isChange = oldPin is not null;
+        // Both buffers stay pinned until the method returns. They are then zeroed and unpinned
+        // in reverse order of declaration.
+        using var newPinBuf = PinnedPinBuffer.Pin(newPin);
+        using var oldPinBuf = PinnedPinBuffer.Pin(oldPin);
+        var rc = CallNative(nameof(FidoNative.fido_dev_set_pin),
+            isChange ? "clientPIN.changePin" : "clientPIN.setPin",
+            () => FidoNative.fido_dev_set_pin(_dev, newPinBuf.Ptr, oldPinBuf.Ptr),
+            detail: "PIN bytes not logged");
+        rc = NormalizePinAuthTimeout(rc);
+        return NotePinAuthOp(rc);
     }
 
     /// <summary>取得 PIN 剩餘嘗試次數。rc == 0 時 retries 為剩餘次數。</summary>
@@ -211,20 +197,13 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     {
         ThrowIfDisposed();
         retries = 0;
-        try
-        {
-            int r = 0;
-            // No PIN is sent, so failures go through NoteOp and arm the cooldown only for the
-            // listed codes.
-            var rc = CallNative(nameof(FidoNative.fido_dev_get_retry_count), "clientPIN.getRetries",
-                () => FidoNative.fido_dev_get_retry_count(_dev, out r));
-            retries = r;
-            return NoteOp(rc);
-        }
-        catch
-        {
-            throw;
-        }
+        int r = 0;
+        // No PIN is sent, so failures go through NoteOp and arm the cooldown only for the
+        // listed codes.
+        var rc = CallNative(nameof(FidoNative.fido_dev_get_retry_count), "clientPIN.getRetries",
+            () => FidoNative.fido_dev_get_retry_count(_dev, out r));
+        retries = r;
+        return NoteOp(rc);
     }
 
     // ------------------------------------------------------------------
@@ -240,32 +219,25 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
         // remaining stays -1 unless the device answered, which separates "not read" from zero free
         // slots.
         existing = 0; remaining = -1;
+        var meta = FidoNative.fido_credman_metadata_new();
+        // An allocation failure returns -1, FIDO_ERR_TX's value, so NoteOp arms the cooldown.
+        if (meta == nint.Zero) return NoteOp(FidoConstants.FIDO_ERR_ERR);
         try
         {
-            var meta = FidoNative.fido_credman_metadata_new();
-            // An allocation failure returns -1, FIDO_ERR_TX's value, so NoteOp arms the cooldown.
-            if (meta == nint.Zero) return NoteOp(FidoConstants.FIDO_ERR_ERR);
-            try
-            {
-                ApplyPinAuthIoTimeout();
-                using var pinBuf = PinnedPinBuffer.Pin(pin);
-                var rc = CallNative(nameof(FidoNative.fido_credman_get_dev_metadata), "credentialManagement.getCredsMetadata (via clientPIN)",
-                    () => FidoNative.fido_credman_get_dev_metadata(_dev, meta, pinBuf.Ptr),
-                    detail: "PIN bytes not logged");
-                rc = NormalizePinAuthTimeout(rc);
-                if (rc != 0) return NotePinAuthOp(rc);
-                existing = FidoNative.fido_credman_rk_existing(meta);
-                remaining = FidoNative.fido_credman_rk_remaining(meta);
-                return NotePinAuthOp(0);
-            }
-            finally
-            {
-                FidoNative.fido_credman_metadata_free(ref meta);
-            }
+            ApplyPinAuthIoTimeout();
+            using var pinBuf = PinnedPinBuffer.Pin(pin);
+            var rc = CallNative(nameof(FidoNative.fido_credman_get_dev_metadata), "credentialManagement.getCredsMetadata (via clientPIN)",
+                () => FidoNative.fido_credman_get_dev_metadata(_dev, meta, pinBuf.Ptr),
+                detail: "PIN bytes not logged");
+            rc = NormalizePinAuthTimeout(rc);
+            if (rc != 0) return NotePinAuthOp(rc);
+            existing = FidoNative.fido_credman_rk_existing(meta);
+            remaining = FidoNative.fido_credman_rk_remaining(meta);
+            return NotePinAuthOp(0);
         }
-        catch
+        finally
         {
-            throw;
+            FidoNative.fido_credman_metadata_free(ref meta);
         }
     }
 
@@ -275,42 +247,35 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     public unsafe (int Rc, List<(string RpId, string? RpName)> Rows) EnumerateRps(SecurePin pin)
     {
         ThrowIfDisposed();
+        var rp = FidoNative.fido_credman_rp_new();
+        if (rp == nint.Zero) return (NoteOp(FidoConstants.FIDO_ERR_ERR), new());
         try
         {
-            var rp = FidoNative.fido_credman_rp_new();
-            if (rp == nint.Zero) return (NoteOp(FidoConstants.FIDO_ERR_ERR), new());
-            try
-            {
-                ApplyPinAuthIoTimeout();
-                using var pinBuf = PinnedPinBuffer.Pin(pin);
-                var rc = CallNative(nameof(FidoNative.fido_credman_get_dev_rp), "credentialManagement.enumerateRPs (via clientPIN)",
-                    () => FidoNative.fido_credman_get_dev_rp(_dev, rp, pinBuf.Ptr),
-                    detail: "PIN bytes not logged");
-                rc = NormalizePinAuthTimeout(rc);
-                if (rc != 0) return (NotePinAuthOp(rc), new());
+            ApplyPinAuthIoTimeout();
+            using var pinBuf = PinnedPinBuffer.Pin(pin);
+            var rc = CallNative(nameof(FidoNative.fido_credman_get_dev_rp), "credentialManagement.enumerateRPs (via clientPIN)",
+                () => FidoNative.fido_credman_get_dev_rp(_dev, rp, pinBuf.Ptr),
+                detail: "PIN bytes not logged");
+            rc = NormalizePinAuthTimeout(rc);
+            if (rc != 0) return (NotePinAuthOp(rc), new());
 
-                var count = FidoNative.fido_credman_rp_count(rp);
-                var rps = new List<(string, string?)>((int)count);
-                // Entries with a null id are dropped, so the list can be shorter than count.
-                for (nuint i = 0; i < count; i++)
-                {
-                    var idPtr = FidoNative.fido_credman_rp_id_ptr(rp, i);
-                    var namePtr = FidoNative.fido_credman_rp_name_ptr(rp, i);
-                    var id = PtrToUtf8(idPtr);
-                    if (id is null) continue;       // impossible under FIDO2.1, but stay safe
-                    var name = PtrToUtf8(namePtr);  // may be null — RP name is optional
-                    rps.Add((id, name));
-                }
-                return (NotePinAuthOp(0), rps);
-            }
-            finally
+            var count = FidoNative.fido_credman_rp_count(rp);
+            var rps = new List<(string, string?)>((int)count);
+            // Entries with a null id are dropped, so the list can be shorter than count.
+            for (nuint i = 0; i < count; i++)
             {
-                FidoNative.fido_credman_rp_free(ref rp);
+                var idPtr = FidoNative.fido_credman_rp_id_ptr(rp, i);
+                var namePtr = FidoNative.fido_credman_rp_name_ptr(rp, i);
+                var id = PtrToUtf8(idPtr);
+                if (id is null) continue;       // impossible under FIDO2.1, but stay safe
+                var name = PtrToUtf8(namePtr);  // may be null — RP name is optional
+                rps.Add((id, name));
             }
+            return (NotePinAuthOp(0), rps);
         }
-        catch
+        finally
         {
-            throw;
+            FidoNative.fido_credman_rp_free(ref rp);
         }
     }
 
@@ -320,44 +285,37 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     public unsafe (int Rc, List<RkData> Rows) EnumerateRks(string rpId, SecurePin pin)
     {
         ThrowIfDisposed();
+        var rk = FidoNative.fido_credman_rk_new();
+        if (rk == nint.Zero) return (NotePinAuthOp(FidoConstants.FIDO_ERR_ERR), new());
         try
         {
-            var rk = FidoNative.fido_credman_rk_new();
-            if (rk == nint.Zero) return (NotePinAuthOp(FidoConstants.FIDO_ERR_ERR), new());
-            try
-            {
-                ApplyPinAuthIoTimeout();
-                using var pinBuf = PinnedPinBuffer.Pin(pin);
-                var rc = CallNative(nameof(FidoNative.fido_credman_get_dev_rk), "credentialManagement.enumerateCredentials (via clientPIN)",
-                    () => FidoNative.fido_credman_get_dev_rk(_dev, rpId, rk, pinBuf.Ptr),
-                    detail: $"rpId={rpId}; PIN bytes not logged");
-                rc = NormalizePinAuthTimeout(rc);
-                if (rc != 0) return (NotePinAuthOp(rc), new());
+            ApplyPinAuthIoTimeout();
+            using var pinBuf = PinnedPinBuffer.Pin(pin);
+            var rc = CallNative(nameof(FidoNative.fido_credman_get_dev_rk), "credentialManagement.enumerateCredentials (via clientPIN)",
+                () => FidoNative.fido_credman_get_dev_rk(_dev, rpId, rk, pinBuf.Ptr),
+                detail: $"rpId={rpId}; PIN bytes not logged");
+            rc = NormalizePinAuthTimeout(rc);
+            if (rc != 0) return (NotePinAuthOp(rc), new());
 
-                var count = FidoNative.fido_credman_rk_count(rk);
-                var list = new List<RkData>((int)count);
-                for (nuint i = 0; i < count; i++)
-                {
-                    var cred = FidoNative.fido_credman_rk(rk, i);
-                    // Null entries are skipped. The byte and string fields are copied here so they
-                    // outlive the free in finally.
-                    if (cred == nint.Zero) continue;
-                    var credId = ReadBytes(FidoNative.fido_cred_id_ptr(cred), FidoNative.fido_cred_id_len(cred));
-                    var userId = ReadBytes(FidoNative.fido_cred_user_id_ptr(cred), FidoNative.fido_cred_user_id_len(cred));
-                    var userName = PtrToUtf8(FidoNative.fido_cred_user_name_ptr(cred));
-                    var displayName = PtrToUtf8(FidoNative.fido_cred_display_name_ptr(cred));
-                    list.Add(new RkData(credId, userId, userName, displayName));
-                }
-                return (NotePinAuthOp(0), list);
-            }
-            finally
+            var count = FidoNative.fido_credman_rk_count(rk);
+            var list = new List<RkData>((int)count);
+            for (nuint i = 0; i < count; i++)
             {
-                FidoNative.fido_credman_rk_free(ref rk);
+                var cred = FidoNative.fido_credman_rk(rk, i);
+                // Null entries are skipped. The byte and string fields are copied here so they
+                // outlive the free in finally.
+                if (cred == nint.Zero) continue;
+                var credId = ReadBytes(FidoNative.fido_cred_id_ptr(cred), FidoNative.fido_cred_id_len(cred));
+                var userId = ReadBytes(FidoNative.fido_cred_user_id_ptr(cred), FidoNative.fido_cred_user_id_len(cred));
+                var userName = PtrToUtf8(FidoNative.fido_cred_user_name_ptr(cred));
+                var displayName = PtrToUtf8(FidoNative.fido_cred_display_name_ptr(cred));
+                list.Add(new RkData(credId, userId, userName, displayName));
             }
+            return (NotePinAuthOp(0), list);
         }
-        catch
+        finally
         {
-            throw;
+            FidoNative.fido_credman_rk_free(ref rk);
         }
     }
 
@@ -381,10 +339,6 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
                 () => FidoNative.fido_credman_del_dev_rk(_dev, handle.AddrOfPinnedObject(), (nuint)credentialId.Length, pinBuf.Ptr),
                 detail: "PIN bytes not logged");
             return NotePinAuthOp(NormalizePinAuthTimeout(rc));
-        }
-        catch
-        {
-            throw;
         }
         finally
         {
@@ -430,10 +384,6 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
                 detail: "PIN bytes not logged");
             return NotePinAuthOp(NormalizePinAuthTimeout(rc));
         }
-        catch
-        {
-            throw;
-        }
         finally
         {
             FidoNative.fido_cred_free(ref cred);
@@ -453,26 +403,12 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
 
     private static int CallNative(string api, string ctap, Func<int> call, string? detail = null)
     {
-        try
-        {
-            return call();
-        }
-        catch
-        {
-            throw;
-        }
+        return call();
     }
 
     private static void CallNativeVoid(string api, string ctap, Action call, string? detail = null)
     {
-        try
-        {
-            call();
-        }
-        catch
-        {
-            throw;
-        }
+        call();
     }
 
     public int Reset(int timeoutMs = ResetIoTimeoutMs,
@@ -563,15 +499,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
                 int slice = (int)Math.Min(200, timeoutMs - sw.ElapsedMilliseconds);
                 if (slice <= 0) break;
                 var ev = 0;
-                int trc;
-                try
-                {
-                    trc = FidoNative.fido_dev_get_touch_status(_dev, out ev, slice);
-                }
-                catch
-                {
-                    throw;
-                }
+                int trc = FidoNative.fido_dev_get_touch_status(_dev, out ev, slice);
                 if (trc != 0)
                 {
                     CancelPendingSafe();
@@ -747,7 +675,6 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     }
     public void Dispose()
     {
-        try { _ = Environment.StackTrace; } catch { }
         // Repeat calls return here, so the close and gate release happen only once.
         if (_disposed) return;
         _disposed = true;
