@@ -47,10 +47,10 @@ public static class FidoDeviceEnumerator
                 nint mfgPtr = FidoNative.fido_dev_info_manufacturer_string_ptr(info);
                 string manufacturer = PtrToUtf8(mfgPtr) ?? "";
 
-                int vendorId = FidoNative.fido_dev_info_vendor(info);
-                int productId = FidoNative.fido_dev_info_product(info);
+                short vendorId = FidoNative.fido_dev_info_vendor(info);
+                short productId = FidoNative.fido_dev_info_product(info);
 
-                entries.Add(new DeviceEntry(path, product, manufacturer, (short)vendorId, (short)productId));
+                entries.Add(new DeviceEntry(path, product, manufacturer, vendorId, productId));
             }
 
             return entries;

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using DorroBex.Core.Results;
 using DorroBex.Native;
 using DorroBex.Native.Interop;
 
@@ -24,7 +25,7 @@ public sealed record CydenixResetPolicy(
 public sealed class ResetOutcome
 {
     public ResetOutcome(
-        DorroBex.Core.Results.FidoResult result,
+        FidoResult result,
         CydenixResetError? cydenixError = null,
         bool markerRewritten = false,
         bool cardModified = false,
@@ -38,7 +39,7 @@ public sealed class ResetOutcome
     }
 
     /// <summary>Single source of truth for both reset and provisioning.</summary>
-    public DorroBex.Core.Results.FidoResult Result { get; }
+    public FidoResult Result { get; }
     public bool IsSuccess => Result.IsSuccess;
     public CydenixResetError? CydenixError { get; }
     public bool MarkerRewritten { get; }
@@ -85,7 +86,7 @@ public sealed class CydenixResetter
     public CydenixCardStatus? Before { get; private set; }
 
     public void ResetAndReprovision(IReadOnlyList<byte[]> trustedKeys,
-                                    System.Security.Cryptography.ECDsa resetKey,
+                                    ECDsa resetKey,
                                     CancellationToken ct = default)
     {
         // An empty trusted list fails before the device is touched, so the error reports no
@@ -148,14 +149,14 @@ public sealed class CydenixResetter
         Reprovision(resetKey, ct);
     }
 
-    public void RetryReprovision(System.Security.Cryptography.ECDsa resetKey, CancellationToken ct = default)
+    public void RetryReprovision(ECDsa resetKey, CancellationToken ct = default)
     {
         if (!_awaitingRewrite)
             throw new InvalidOperationException("只有在同一次操作中還原成功、重新寫入失敗、卡仍空白時才能重試。");
         Reprovision(resetKey, ct);
     }
 
-    private void Reprovision(System.Security.Cryptography.ECDsa resetKey, CancellationToken ct)
+    private void Reprovision(ECDsa resetKey, CancellationToken ct)
     {
         try
         {

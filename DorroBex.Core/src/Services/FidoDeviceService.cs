@@ -13,22 +13,22 @@ namespace DorroBex.Core.Services;
 public sealed class FidoDeviceService : IFidoDeviceService
 {
     private readonly ILogger<FidoDeviceService> _logger;
-    private readonly DorroBex.Native.IFidoDeviceSessionFactory _sessionFactory;
-    private readonly DorroBex.Native.IFidoDeviceEnumerator _enumerator;
+    private readonly IFidoDeviceSessionFactory _sessionFactory;
+    private readonly IFidoDeviceEnumerator _enumerator;
     private readonly CydenixResetPolicy _policy;
 
     public FidoDeviceService(
         ILogger<FidoDeviceService> logger,
-        DorroBex.Native.IFidoDeviceSessionFactory sessionFactory,
-        DorroBex.Native.IFidoDeviceEnumerator enumerator)
+        IFidoDeviceSessionFactory sessionFactory,
+        IFidoDeviceEnumerator enumerator)
         : this(logger, sessionFactory, enumerator, CydenixResetPolicy.Default)
     {
     }
 
     public FidoDeviceService(
         ILogger<FidoDeviceService> logger,
-        DorroBex.Native.IFidoDeviceSessionFactory sessionFactory,
-        DorroBex.Native.IFidoDeviceEnumerator enumerator,
+        IFidoDeviceSessionFactory sessionFactory,
+        IFidoDeviceEnumerator enumerator,
         CydenixResetPolicy policy)
     {
         _logger = logger;
@@ -37,7 +37,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
         _policy = policy;
     }
 
-    public async Task<IReadOnlyList<DorroBex.Core.Models.FidoDeviceInfo>> EnumerateDevicesAsync(
+    public async Task<IReadOnlyList<FidoDeviceInfo>> EnumerateDevicesAsync(
         CancellationToken ct = default)
     {
         // The token passed to Task.Run only stops the work if it is already cancelled. Once
@@ -53,7 +53,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<DorroBex.Core.Models.FidoDeviceIdentity>> GetDeviceIdentitiesAsync(
+    public async Task<IReadOnlyList<FidoDeviceIdentity>> GetDeviceIdentitiesAsync(
         CancellationToken ct = default)
     {
         return await Task.Run(() =>
@@ -61,15 +61,15 @@ public sealed class FidoDeviceService : IFidoDeviceService
             // Passing true means devices whose marker has not been checked yet are still returned
             // as identities.
             var entries = AllowedEntries(true);
-            var outList = new List<DorroBex.Core.Models.FidoDeviceIdentity>(entries.Count);
+            var outList = new List<FidoDeviceIdentity>(entries.Count);
             foreach (var entry in entries)
-                outList.Add(new DorroBex.Core.Models.FidoDeviceIdentity(entry.Path, entry.VendorId, entry.ProductId));
-            return (IReadOnlyList<DorroBex.Core.Models.FidoDeviceIdentity>)outList;
+                outList.Add(new FidoDeviceIdentity(entry.Path, entry.VendorId, entry.ProductId));
+            return outList;
         }, ct);
     }
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<DorroBex.Core.Models.FidoDeviceInfo>> GetManifestDevicesAsync(
+    public async Task<IReadOnlyList<FidoDeviceInfo>> GetManifestDevicesAsync(
         CancellationToken ct = default, bool includeUnchecked = false)
     {
         return await Task.Run(() =>
@@ -78,21 +78,21 @@ public sealed class FidoDeviceService : IFidoDeviceService
             // Unchecked ones are added only on request, and none of this applies when enforcement
             // is off.
             var entries = AllowedEntries(includeUnchecked);
-            var outList = new List<DorroBex.Core.Models.FidoDeviceInfo>(entries.Count);
+            var outList = new List<FidoDeviceInfo>(entries.Count);
             // No session is opened here, so capabilities are the fixed placeholder. The final
             // argument is true only when enforcement is on and the path has no recorded status
             // yet.
             foreach (var entry in entries)
-                outList.Add(new DorroBex.Core.Models.FidoDeviceInfo(entry.Path, "CYDENIX Key",
+                outList.Add(new FidoDeviceInfo(entry.Path, "CYDENIX Key",
                     entry.Manufacturer, entry.VendorId, entry.ProductId,
                     true, ManifestPlaceholderCapabilities,
                     _policy.Enforced && !CydenixKeyRegistry.Get(entry.Path).HasValue));
-            return (IReadOnlyList<DorroBex.Core.Models.FidoDeviceInfo>)outList;
+            return outList;
         }, ct);
     }
 
     /// <summary>manifest 路徑（列舉／閃爍）只需要 VID/PID，不需 authenticatorGetInfo。</summary>
-    private static readonly DorroBex.Core.Models.DeviceCapabilities ManifestPlaceholderCapabilities =
+    private static readonly DeviceCapabilities ManifestPlaceholderCapabilities =
         new(SupportsCredman: false, SupportsPin: true, HasPin: false,
             MaxPinLength: 63, MinPinLength: 4,
             ExistingCredentials: null, RemainingCredentials: null,
@@ -102,19 +102,19 @@ public sealed class FidoDeviceService : IFidoDeviceService
     /// Opens every allowed device. A device that fails to open or query is logged and skipped, so
     /// one bad key never empties the whole list.
     /// </summary>
-    private IReadOnlyList<DorroBex.Core.Models.FidoDeviceInfo> DoEnumerate(CancellationToken ct)
+    private IReadOnlyList<FidoDeviceInfo> DoEnumerate(CancellationToken ct)
     {
         var entries = AllowedEntries(true);
 
         _logger.LogDebug("fido_dev_info_manifest 偵測到 {Count} 個裝置", entries.Count);
 
-        var results = new List<DorroBex.Core.Models.FidoDeviceInfo>(entries.Count);
+        var results = new List<FidoDeviceInfo>(entries.Count);
 
         foreach (var entry in entries)
         {
             ct.ThrowIfCancellationRequested();
 
-            if (!DorroBex.Native.EvnoVikDevicePolicy.IsAllowed(entry))
+            if (!EvnoVikDevicePolicy.IsAllowed(entry))
                 continue;
 
             try
@@ -129,7 +129,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
                     continue;
 
                 var caps = BuildCapabilities(session);
-                results.Add(new DorroBex.Core.Models.FidoDeviceInfo(
+                results.Add(new FidoDeviceInfo(
                     entry.Path,
                     "CYDENIX Key",
                     entry.Manufacturer,
@@ -142,7 +142,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
                 _logger.LogDebug("裝置 {Name} ({Path}): FIDO2={F2}, Credman={CM}",
                     entry.ProductName, entry.Path, session.IsFido2, caps.SupportsCredman);
             }
-            catch (DorroBex.Native.FidoException ex)
+            catch (FidoException ex)
             {
                 _logger.LogWarning("無法開啟裝置 {Path}: {Msg}", entry.Path, ex.Message);
             }
@@ -159,12 +159,12 @@ public sealed class FidoDeviceService : IFidoDeviceService
     /// 共用的裝置列舉 + EvnoVik 過濾（EnumerateDevicesAsync、GetDeviceIdentitiesAsync、GetManifestDevicesAsync 皆由此取得）。
     /// 強制 CYDENIX key 標記時，另外篩掉已判定不是 CYDENIX key 的裝置；尚未檢查者依 includeUnchecked 決定是否列出。
     /// </summary>
-    private List<DorroBex.Native.DeviceEntry> AllowedEntries(bool includeUnchecked)
+    private List<DeviceEntry> AllowedEntries(bool includeUnchecked)
     {
         // The EvnoVik filter always applies. The registry is only pruned and consulted when
         // enforcement is on.
         var allowed = _enumerator.EnumerateDevicePaths()
-                          .Where(DorroBex.Native.EvnoVikDevicePolicy.IsAllowed)
+                          .Where(EvnoVikDevicePolicy.IsAllowed)
                           .ToList();
         if (!_policy.Enforced)
             return allowed;
@@ -233,7 +233,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
     /// 優先使用 CTAP2 authenticatorGetInfo（CBOR）取得精確的 PIN 長度限制與可記錄的 Passkey 容量。
     /// 若裝置不支援 CTAP2（CTAP1），退回預設值。
     /// </summary>
-    private static DorroBex.Core.Models.DeviceCapabilities BuildCapabilities(IFidoDeviceSession session)
+    private static DeviceCapabilities BuildCapabilities(IFidoDeviceSession session)
     {
         bool supportsPin   = session.SupportsPin;
         bool supportsCredman = session.SupportsCredman;
@@ -265,7 +265,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
 
         bool supportsUvResolved = supportsUv || biometricCapable;
 
-        return new DorroBex.Core.Models.DeviceCapabilities(
+        return new DeviceCapabilities(
             SupportsCredman: supportsCredman,
             SupportsPin: supportsPin,
             HasPin: hasPin,

@@ -13,11 +13,11 @@ namespace DorroBex.Core.Services;
 public sealed class FidoPinService : IFidoPinService
 {
     private readonly ILogger<FidoPinService> _logger;
-    private readonly DorroBex.Native.IFidoDeviceSessionFactory _sessionFactory;
+    private readonly IFidoDeviceSessionFactory _sessionFactory;
 
     public FidoPinService(
         ILogger<FidoPinService> logger,
-        DorroBex.Native.IFidoDeviceSessionFactory sessionFactory)
+        IFidoDeviceSessionFactory sessionFactory)
     {
         _logger = logger;
         _sessionFactory = sessionFactory;
@@ -49,7 +49,7 @@ public sealed class FidoPinService : IFidoPinService
     private FidoResult DoSetOrChangePin(string path, SecurePin newPin, SecurePin? oldPin)
     {
         string op = oldPin is null ? "SetPin" : "ChangePin";
-        DorroBex.Native.IFidoDeviceSession? session = null;
+        IFidoDeviceSession? session = null;
         try
         {
             session = _sessionFactory.Open(path, Timeout.Infinite);

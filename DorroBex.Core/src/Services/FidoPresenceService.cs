@@ -21,19 +21,19 @@ namespace DorroBex.Core.Services;
 public sealed class FidoPresenceService : IFidoPresenceService
 {
     private readonly ILogger<FidoPresenceService> _logger;
-    private readonly DorroBex.Native.IFidoDeviceSessionFactory _sessionFactory;
+    private readonly IFidoDeviceSessionFactory _sessionFactory;
     private readonly CydenixResetPolicy _policy;
 
     public FidoPresenceService(
         ILogger<FidoPresenceService> logger,
-        DorroBex.Native.IFidoDeviceSessionFactory sessionFactory)
+        IFidoDeviceSessionFactory sessionFactory)
         : this(logger, sessionFactory, CydenixResetPolicy.Default)
     {
     }
 
     public FidoPresenceService(
         ILogger<FidoPresenceService> logger,
-        DorroBex.Native.IFidoDeviceSessionFactory sessionFactory,
+        IFidoDeviceSessionFactory sessionFactory,
         CydenixResetPolicy policy)
     {
         _logger = logger;
