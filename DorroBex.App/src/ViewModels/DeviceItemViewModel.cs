@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorroBex.App.Services;
-using DorroBex.App.ViewModels;
 using DorroBex.Core.Models;
 
 namespace DorroBex.App.ViewModels;
@@ -44,9 +43,9 @@ public sealed partial class DeviceItemViewModel : ObservableObject
 
     public int MaxPinLength => Device.Capabilities.MaxPinLength;
 
-    public bool IsEvnoVikProduct => HasAtlMark(DisplayName)
-        || HasAtlMark(Manufacturer)
-        || HasAtlMark(Device.ProductName);
+    public bool IsEvnoVikProduct => HasEvnoVikMark(DisplayName)
+        || HasEvnoVikMark(Manufacturer)
+        || HasEvnoVikMark(Device.ProductName);
 
     public bool SupportsU2f => true;
 
@@ -117,7 +116,7 @@ public sealed partial class DeviceItemViewModel : ObservableObject
     /// Null or empty returns false. Otherwise this is a case-insensitive substring match, so a name
     /// that merely contains either mark also counts.
     /// </summary>
-    internal static bool HasAtlMark(string? s)
+    internal static bool HasEvnoVikMark(string? s)
         => !string.IsNullOrEmpty(s)
             && (s.Contains("EvnoVik", StringComparison.OrdinalIgnoreCase)
             || s.Contains("Galmetro", StringComparison.OrdinalIgnoreCase));

@@ -83,7 +83,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
             // argument is true only when enforcement is on and the path has no recorded status
             // yet.
             foreach (var entry in entries)
-                outList.Add(new FidoDeviceInfo(entry.Path, "CYDENIX Key",
+                outList.Add(new FidoDeviceInfo(entry.Path, EvnoVikDevicePolicy.DisplayName,
                     entry.Manufacturer, entry.VendorId, entry.ProductId,
                     true, ManifestPlaceholderCapabilities,
                     _policy.Enforced && !CydenixKeyRegistry.Get(entry.Path).HasValue));
@@ -131,7 +131,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
                 var caps = BuildCapabilities(session);
                 results.Add(new FidoDeviceInfo(
                     entry.Path,
-                    "CYDENIX Key",
+                    EvnoVikDevicePolicy.DisplayName,
                     entry.Manufacturer,
                     entry.VendorId,
                     entry.ProductId,
@@ -244,7 +244,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
         // PIN 長度預設值
         int maxPinLen = 63;
         int minPinLen = 4;
-        long? maxCredCount = null;
+        long? existingCredentials = null;
         long? remaining    = null;
         string ctap = "CTAP2";
         bool biometricCapable = false;
@@ -271,7 +271,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
             HasPin: hasPin,
             MaxPinLength: maxPinLen,
             MinPinLength: minPinLen,
-            ExistingCredentials: maxCredCount,
+            ExistingCredentials: existingCredentials,
             RemainingCredentials: remaining,
             CtapVersion: ctap,
             SupportsBiometrics: supportsUvResolved);
