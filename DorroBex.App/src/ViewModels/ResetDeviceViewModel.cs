@@ -10,7 +10,7 @@ using DorroBex.Core.Services;
 namespace DorroBex.App.ViewModels;
 
 /// <summary>
-/// VM for the fixed Cydenix factory-reset flow (ADR-0018): warning → unplug → replug → double touch →
+/// VM for the fixed Cydenix factory-reset flow: warning → unplug → replug → double touch →
 /// optional key fill → done. No device picker — runs at the context device.
 /// </summary>
 public sealed partial class ResetDeviceViewModel : ObservableObject
@@ -340,7 +340,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
 
             var outcome = await _resetService.ResetDeviceDoubleTouchAsync(_devicePath, progress, ct);
 
-            // The rewrite retry (ADR-0018 rule 9 / ADR-0019 D-3): a recoverable re-write failure is
+            // The rewrite retry: a recoverable re-write failure is
             // offered for retry. Declining leaves the device without the marker.
             while (outcome.PendingRetry is { } pending)
             {
@@ -366,7 +366,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
             var result = outcome.Result;
 
             // Mapped before the success path: a completed wipe that failed only on the marker still
-            // reports success from the CTAP result; the Cydenix error takes priority (ADR-0019 D-4).
+            // reports success from the CTAP result; the Cydenix error takes priority.
             if (outcome.CydenixError is { } cydenixError)
             {
                 ShowCydenixFailure(cydenixError, result.TechnicalDetail);

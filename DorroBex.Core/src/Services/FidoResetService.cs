@@ -76,7 +76,7 @@ public sealed class FidoResetService : IFidoResetService
         }
         catch (CydenixTouchRequiredException)
         {
-            // 卡不支援 up=false（真實狀態未知）：不執行任何動作，留到還原時再驗（依計畫需觸碰）
+            // 卡不支援 up=false（真實狀態未知）：不執行任何動作，留到還原時再驗（需觸碰）
             _logger.LogInformation("CYDENIX key 檢查：卡不支援 up=false，留到還原時再驗（需觸碰）");
             return CydenixKeyCheck.Unknown;
         }
