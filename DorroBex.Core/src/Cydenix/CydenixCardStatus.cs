@@ -2,7 +2,7 @@ namespace DorroBex.Core.Cydenix;
 
 /// <summary>
 /// 卡上 CYDENIX 狀態的快照。
-/// CountA 跟 CountM 是 CYDENIX_info 的兩個計數器；
+/// CountA 跟 CountM 是卡上讀到的 A 與 M 憑證數；
 /// MarkerValid 是硬體驗 hmac-secret 得出來的結果，沒能驗證時是 null。
 /// </summary>
 public sealed record CydenixCardStatus(

@@ -5,7 +5,7 @@ namespace DorroBex.Core.Results
 {
     /// <summary>
     /// 無回傳值的操作結果。
-    /// 封裝 NativeMethods 可能拋出的例外或 C 錯誤碼。
+    /// 封裝 FidoNative 可能拋出的例外或 C 錯誤碼。
     /// </summary>
     public sealed class FidoResult
     {
@@ -35,7 +35,7 @@ namespace DorroBex.Core.Results
         /// 建議呼叫時傳入 C 庫的具體錯誤敘述（如果有的話）。
         /// </summary>
         /// <param name="nativeCode">C 語言庫回傳的錯誤代碼（int）。</param>
-        /// <param name="libMessage">可選，由 C 庫 fido_strerror 取得的具體文字。</param>
+        /// <param name="libMessage">可選，由 C 庫 fido_strerr 取得的具體文字。</param>
         public static FidoResult Fail(int nativeCode, string? libMessage = null)
         {
             // The mapper supplies both the error enum and the user-facing text, so the two always

@@ -7,7 +7,7 @@ using DorroBex.Native.Security;
 namespace DorroBex.Core.Services;
 
 /// <summary>
-/// IFidoPinService 的實作。使用 fido_dev_set_pin / fido_dev_change_pin / fido_dev_get_retry_count。
+/// IFidoPinService 的實作。使用 fido_dev_set_pin（設定與更改）/ fido_dev_get_retry_count。
 /// 所有操作都在 MTA 背景執行緒執行。
 /// </summary>
 public sealed class FidoPinService : IFidoPinService
