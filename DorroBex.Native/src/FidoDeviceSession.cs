@@ -98,7 +98,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     /// <summary>
     /// 取得裝置的 CBOR info（CTAP2）。取得失敗時回傳 CborInfo.Default。
     /// </summary>
-    public unsafe CborInfo GetCborInfo()
+    public CborInfo GetCborInfo()
     {
         ThrowIfDisposed();
         var ci = FidoNative.fido_cbor_info_new();
@@ -244,7 +244,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     /// <summary>
     /// 列舉 passkey RP server，回傳 (rp_id, rp_name) tuple 清單。
     /// </summary>
-    public unsafe (int Rc, List<(string RpId, string? RpName)> Rows) EnumerateRps(SecurePin pin)
+    public (int Rc, List<(string RpId, string? RpName)> Rows) EnumerateRps(SecurePin pin)
     {
         ThrowIfDisposed();
         var rp = FidoNative.fido_credman_rp_new();
@@ -282,7 +282,7 @@ public sealed class FidoDeviceSession : IFidoDeviceSession
     /// <summary>
     /// 列舉指定 RP server 下的 passkey 列表（可顯示於 UI）。
     /// </summary>
-    public unsafe (int Rc, List<RkData> Rows) EnumerateRks(string rpId, SecurePin pin)
+    public (int Rc, List<RkData> Rows) EnumerateRks(string rpId, SecurePin pin)
     {
         ThrowIfDisposed();
         var rk = FidoNative.fido_credman_rk_new();
