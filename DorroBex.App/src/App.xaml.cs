@@ -55,7 +55,7 @@ namespace DorroBex.App
             DispatcherUnhandledException += OnDispatcherUnhandledException;
 
             // Unobserved Task 例外
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) =>
+            TaskScheduler.UnobservedTaskException += (_, args) =>
             {
                 WriteCrashLog("UnobservedTaskException", args.Exception);
                 // Log first, then mark the exception observed so the runtime treats it as handled.
@@ -179,7 +179,7 @@ namespace DorroBex.App
         {
             try
             {
-                var lines = new System.Collections.Generic.List<string>
+                var lines = new List<string>
                 {
                     "=== DorroBex Crash Log ===",
                     $"Time   : {DateTime.Now:yyyy-MM-dd HH:mm:ss}",

@@ -39,13 +39,13 @@ public static class FidoDeviceEnumerator
                 if (info == IntPtr.Zero) continue;
 
                 nint pathPtr = FidoNative.fido_dev_info_path_ptr(info);
-                string path = PtrToUtf8(pathPtr) ?? "";
+                string path = PtrToUtf8(pathPtr);
 
                 nint productPtr = FidoNative.fido_dev_info_product_string_ptr(info);
-                string product = PtrToUtf8(productPtr, "Unknown Device") ?? "Unknown Device";
+                string product = PtrToUtf8(productPtr, "Unknown Device");
 
                 nint mfgPtr = FidoNative.fido_dev_info_manufacturer_string_ptr(info);
-                string manufacturer = PtrToUtf8(mfgPtr) ?? "";
+                string manufacturer = PtrToUtf8(mfgPtr);
 
                 short vendorId = FidoNative.fido_dev_info_vendor(info);
                 short productId = FidoNative.fido_dev_info_product(info);
