@@ -186,21 +186,9 @@ public partial class PinManagementViewModel : ObservableObject
         IsStatusSuccess = false;
         ValidationMessage = "";
         HasValidationError = false;
-        // A running PIN call still holds the PINs it was handed, so, as in ClearPinInputs, their
-        // clear waits for its finally block.
-        if (IsBusy)
-        {
-            _clearInputsWhenIdle = true;
-            return;
-        }
-        _currentPinText.Dispose();
-        _currentPinText = SecurePin.Empty;
-        _newPinText.Dispose();
-        _newPinText = SecurePin.Empty;
-        _confirmPinText.Dispose();
-        _confirmPinText = SecurePin.Empty;
-        PasswordClearRequested?.Invoke();
-        SubmitPinCommand.NotifyCanExecuteChanged();
+        // A running PIN call still holds the PINs it was handed; ClearPinInputs defers their clear
+        // to its finally block.
+        ClearPinInputs();
     }
 
     public void ForgetPinSet()
